@@ -1,5 +1,4 @@
 using System;
-using MivoVo.WrapperFunctions;
 using System.Xml;
 
 namespace MivoVo

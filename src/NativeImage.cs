@@ -40,6 +40,21 @@ namespace MivoVo
     }
 
     /// <summary>
+    /// The image whose size the per-pixel buffers take.
+    /// </summary>
+    public class NativeImage
+    {
+        public NativeImage(int width, int height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public int Width { get; private set; }
+        public int Height { get; private set; }
+    }
+
+    /// <summary>
     /// Per-pixel vector buffer stored as one float array per row, Dim floats per pixel, so pixel x
     /// of a row starts at x * Dim.
     /// </summary>

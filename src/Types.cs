@@ -104,6 +104,17 @@ namespace MivoVo
         Plants = 0x00008000,
         Background = 0x00010000,
         ClippingPlanes = 0x00020000,
+        ObjectsChanged = 0x00040000,
+        Groundcover = 0x00080000,
+        InstanceDefs = 0x00100000,
+        Instances = 0x00200000,
+        Meshes = 0x00400000,
+        Triangles = 0x00800000,
+        Shapes = 0x01000000,
+        Rebox = 0x02000000,
+        Plant = Plants,
+        Light = Lights,
+        Both = Geometry | Materials,
         All = 0x7FFFFFFF,
     }
 
