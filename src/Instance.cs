@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace MivoVo
 {
@@ -23,8 +24,8 @@ namespace MivoVo
         public InstanceDef(Scene s)
             : base(s)
         {
-            Meshes = new SceneDictionary<string, Mesh>(s, WhatBits.Geometry);
-            Instances = new SceneDictionary<string, Instance>(s, WhatBits.Geometry);
+            Meshes = new SceneDictionary<string, Mesh>(s, WhatBits.Geometry | WhatBits.Meshes);
+            Instances = new SceneDictionary<string, Instance>(s, WhatBits.Geometry | WhatBits.Instances);
 
             pInternal = IntPtr.Zero;
             m_Internal = -1;
@@ -60,11 +61,11 @@ namespace MivoVo
         /// </summary>
         internal void RemoveUnreferenced()
         {
-            foreach (var ci in Meshes)
+            foreach (var ci in Meshes.ToList())
                 if (ci.Value.IsReferenced == 0)
                     Meshes.Remove(ci.Key);
 
-            foreach (var ii in Instances)
+            foreach (var ii in Instances.ToList())
                 if (ii.Value.IsReferenced == 0)
                     Instances.Remove(ii.Key);
         }
@@ -94,9 +95,9 @@ namespace MivoVo
             foreach (var i in Instances)
             {
                 InstanceDef id;
-                // Nested placements are looked up by their own key in the scene's definitions;
-                // keys not found there add nothing.
-                if (m_Scene.InstanceDefs.TryGetValue(i.Key, out id))
+                // Nested placements are looked up by their definition name in the scene's
+                // definitions; names not found there add nothing.
+                if (i.Value.m_Def != null && m_Scene.InstanceDefs.TryGetValue(i.Value.m_Def, out id))
                 {
                     Matrix mx = i.Value.m_Transform;
 

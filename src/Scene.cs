@@ -22,14 +22,14 @@ namespace MivoVo {
             Layers = new SceneDictionary<string, Layer>(this, WhatBits.Layers);
             Cameras = new SceneDictionary<string, Camera>(this, WhatBits.Cameras);
             userData = new Dictionary<string, string>();
-            Meshes = new SceneDictionary<string, Mesh>(this, WhatBits.Geometry);
+            Meshes = new SceneDictionary<string, Mesh>(this, WhatBits.Geometry | WhatBits.Meshes);
             PlantDefs = new SceneDictionary<string, PlantDef>(this, WhatBits.PlantDefs);
             Plants = new SceneDictionary<string, Plant>(this, WhatBits.Geometry | WhatBits.Plants);
             LegacyPlantDefs = new SceneDictionary<string, LegacyPlantDef>(this, WhatBits.PlantDefs);
             LegacyPlants = new SceneDictionary<string, LegacyPlant>(this, WhatBits.Geometry | WhatBits.Plants);
             LegacyGroundcovers = new SceneDictionary<string, LegacyGroundcoverDef>(this, WhatBits.Geometry | WhatBits.Plants);
-            InstanceDefs = new SceneDictionary<string, InstanceDef>(this, WhatBits.Geometry);
-            Instances = new SceneDictionary<string, Instance>(this, WhatBits.Geometry);
+            InstanceDefs = new SceneDictionary<string, InstanceDef>(this, WhatBits.Geometry | WhatBits.InstanceDefs);
+            Instances = new SceneDictionary<string, Instance>(this, WhatBits.Geometry | WhatBits.Instances);
             Textures = new SceneDictionary<string, TextureMap>(this, WhatBits.Textures);
             Hdris = new SceneDictionary<string, Hdr>(this, WhatBits.Hdr);
             Goniometries = new SceneDictionary<string, WeakReference>(this, WhatBits.Lights);
@@ -65,7 +65,7 @@ namespace MivoVo {
         public System.Drawing.Bitmap Thumbnail
         {
             get { return m_Thumbnail; }
-            set { m_Thumbnail = value; IsDirty = WhatBits.Scene; }
+            set { m_Thumbnail = value; IsDirty |= WhatBits.Scene; }
         }
 
         //
@@ -74,7 +74,7 @@ namespace MivoVo {
         public float VertexScale
         {
             get { return m_VertexScale; }
-            set { m_VertexScale = value; IsDirty = WhatBits.Geometry; }
+            set { m_VertexScale = value; IsDirty |= WhatBits.Geometry; }
         }
 
         public DisplayUnitType DisplayUnits
@@ -109,26 +109,26 @@ namespace MivoVo {
         public Sky sky
         {
             get { return m_sky; }
-            set { m_sky = value; IsDirty = WhatBits.Lighting; }
+            set { m_sky = value; IsDirty |= WhatBits.Lighting; }
         }
 
         public Lighting lighting
         {
             get { return m_lighting; }
-            set { m_lighting = value; IsDirty = WhatBits.Lighting; }
+            set { m_lighting = value; IsDirty |= WhatBits.Lighting; }
         }
 
 
         public float Season
         {
             get { return m_Season; }
-            set { m_Season = value; IsDirty = WhatBits.Geometry; }
+            set { m_Season = value; IsDirty |= WhatBits.Geometry; }
         }
 
         public bool CustomSeason
         {
             get { return m_CustomSeason; }
-            set { m_CustomSeason = value; IsDirty = WhatBits.Geometry; }
+            set { m_CustomSeason = value; IsDirty |= WhatBits.Geometry; }
         }
 
         //
@@ -162,9 +162,7 @@ namespace MivoVo {
 
             foreach (KeyValuePair<string, Instance> kvp in Instances) {
                 InstanceDef idef;
-                // The instance is looked up in InstanceDefs by its own key, so only instances that
-                // share a name with a definition contribute to the extents.
-                if (InstanceDefs.TryGetValue(kvp.Key, out idef)) {
+                if (kvp.Value.m_Def != null && InstanceDefs.TryGetValue(kvp.Value.m_Def, out idef)) {
                     Matrix m = kvp.Value.m_Transform;
                     // All 8 box corners are transformed because a rotation can move any corner to
                     // an extreme. Transforming only min and max would give a box that is too
@@ -554,8 +552,9 @@ namespace MivoVo {
                     Light l = new Light(this);
                     l.Read(n);
                     l.Changed = false;
-                    if (!Lights.ContainsKey(l.userID))
-                        Lights.Add(l.userID, l);
+                    string id = n.Attributes["Id"].Value;
+                    if (!Lights.ContainsKey(id))
+                        Lights.Add(id, l);
                 }
             }
 

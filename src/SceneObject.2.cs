@@ -130,7 +130,7 @@ namespace MivoVo
         }
         public int TryLockObject(int nAttempts=10, int msSleep = 1)
         {
-            if (!Lock())
+            if (!Lock(nAttempts, msSleep))
                 return 0;
               return 1;
         }

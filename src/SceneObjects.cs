@@ -144,7 +144,7 @@ namespace MivoVo
 			if (n != null)
 				Thumbnail       = Utils.BitmapIn (n.InnerText);
 			m_bFan              = ReadElement   (r, "m_bFan",              ref i) ? i : m_bFan;
-			m_FrondTexture      = ReadElement   (r, "m_nFrondTexture",     ref s) ? s : m_FrondTexture;
+			m_FrondTexture      = ReadElement   (r, "m_FrondTexture",      ref s) ? s : m_FrondTexture;
 			m_frondM            = ReadElement   (r, "m_frondM",            ref i) ? i : m_frondM;
 			m_frondN            = ReadElement   (r, "m_frondN",            ref i) ? i : m_frondN;
 			// Orders are appended to the existing list, not replacing it. Reading twice into the
