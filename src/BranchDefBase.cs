@@ -102,9 +102,10 @@ namespace MivoVo {
             // whitespace; otherwise the old name stays.
             set { if (TryLockObject(10, 1) > 0) {
                     string check = value;
-                    if (string.IsNullOrWhiteSpace(check)) return;  // Must have a name. Must not be blank.
+                    if (string.IsNullOrWhiteSpace(check)) { UnlockObject(); return; }  // Must have a name. Must not be blank.
                     SetDirty(WhatBits.PlantDefs);
                     this.m_name = value;
+                    UnlockObject();
                 }
             }
         }
