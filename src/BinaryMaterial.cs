@@ -98,27 +98,29 @@ namespace MivoVo
         // Serialization
         public override int Read(XmlNode n)
         {
+            // The root's texture maps are registered first, so the children find them through
+            // their Parent while they read.
+            BeginRead(n);
             // Children are read from nested Material elements in document order. At least one is
             // required, or the lookup throws.
             XmlNodeList l = n.SelectNodes("Material");
             MaterialType mt = MaterialType.Standard;
             System.Enum.TryParse<MaterialType>(l[0].Attributes["Type"].Value, true, out mt);
             FirstChild = Material.Create(m_Scene, mt, l[0].Attributes["Name"].Value);
-            FirstChild.Read(l[0]);
-            // Parent is set after Read, so during Read the child still counts as a root and will
-            // take a stored thumbnail.
             FirstChild.Parent = this;
+            FirstChild.Read(l[0]);
 
             if (l.Count > 1)
             {
                 mt = MaterialType.Standard;
                 System.Enum.TryParse<MaterialType>(l[1].Attributes["Type"].Value, true, out mt);
                 SecondChild = Material.Create(m_Scene, mt, l[1].Attributes["Name"].Value);
-                SecondChild.Read(l[1]);
                 SecondChild.Parent = this;
+                SecondChild.Read(l[1]);
             }
 
             base.Read(n);
+            EndRead();
             return 1;
         }
 

@@ -767,7 +767,7 @@ namespace MivoVo
 		public override int Write(XmlWriter w)
 		{
 			base.Write(w);
-			w.WriteStartElement("UVMapping");
+			w.WriteStartElement("DecalUVMapping");
 			w.WriteStartElement("UV");
 			foreach (Vec2 v in m_UV)
 			{

@@ -160,7 +160,7 @@ namespace MivoVo
         /// </summary>
         public int Read(Material m, XmlNode n)
         {
-            base.Read(n);
+            Read(n);
 
             XmlNode tn = n.SelectSingleNode("Texture");
             if (tn != null)
@@ -194,8 +194,8 @@ namespace MivoVo
                     }
                     else // No Embedded data, find it on disk, by one means or another
                     {
-                        // Try the shared texture cache
-                        bm = m_Scene.GetTextureMap(texture).Map;
+                        // Try the shared texture cache, when there is a scene that holds it
+                        bm = m_Scene?.GetTextureMap(texture)?.Map;
                         if (bm == null)
                         {
                             // No luck there - try loading it at its original path
