@@ -110,9 +110,8 @@ namespace MivoVo
 					{ vmax = Math.Max(Values[i][j], vmax); }
 				}
 
-				// vmax already includes the multiplier, so this scales the peak a second time;
-				// e.g. multiplier 2 and raw peak 100 give 400.
-				candelas = vmax * multiplier;
+				// vmax already includes the multiplier, so it is the peak intensity itself.
+				candelas = vmax;
 				lumens = GetOutput();
 
 				SetDirty(WhatBits.Lights, false);
@@ -160,18 +159,28 @@ namespace MivoVo
 		{
 			try
 			{
+				// Wrap into [0, 2pi) first, then fold by the symmetry onto the range the data covers.
+				Horz = (float)(Horz % (2 * Math.PI));
+				if (Horz < 0)
+					Horz += 2 * (float)Math.PI;
 				switch (symmetry)
 				{
 					case Symmetry.Constant: Horz = 0; break;
-					case Symmetry.Quadrant: Horz = (float)(Horz > Math.PI / 2 ? Math.PI - Math.Abs(Horz) : Math.Abs(Horz)); break;
-					case Symmetry.About0: Horz = (float)Math.Abs(Horz); break;
+					case Symmetry.Quadrant:
+						if (Horz > Math.PI)
+							Horz = 2 * (float)Math.PI - Horz;
+						if (Horz > Math.PI / 2)
+							Horz = (float)Math.PI - Horz;
+						break;
+					case Symmetry.About0:
+						if (Horz > Math.PI)
+							Horz = 2 * (float)Math.PI - Horz;
+						break;
 					case Symmetry.About90:
-						if (Horz < 0)
-							Horz += 2 * (float)Math.PI;
 						if (Horz < Math.PI / 2)
 							Horz = (float)Math.PI - Horz;
 						if (Horz > 3 * Math.PI / 2)
-							Horz = (float)Math.PI + Horz;
+							Horz = 3 * (float)Math.PI - Horz;
 						break;
 				}
 
