@@ -229,6 +229,18 @@ namespace MivoVo.Tests
             scene.Season = 0.25f;
             scene.Thumbnail = new Bitmap(4, 4);
             Assert.Equal(WhatBits.Meshes | WhatBits.Geometry | WhatBits.Scene, scene.IsDirty & (WhatBits.Meshes | WhatBits.Geometry | WhatBits.Scene));
+            string file = TempFile();
+            try
+            {
+                scene.Write(file);
+                Assert.Equal(WhatBits.None, scene.IsChanged);
+                scene.Layers["Walls"].Visible = false;
+                Assert.Equal(WhatBits.Triangles | WhatBits.Shapes | WhatBits.Rebox, scene.IsChanged);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
