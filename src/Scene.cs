@@ -1210,9 +1210,7 @@ namespace MivoVo {
         }
 
         public byte[] WriteSceneToUtf8(WhatBits what = WhatBits.All) {
-            // Encoding.Default is the system ANSI code page on .NET Framework, so the bytes match
-            // the method name only when that code page happens to be UTF-8.
-            return Encoding.Default.GetBytes(WriteSceneToString( what) );
+            return Encoding.UTF8.GetBytes(WriteSceneToString( what) );
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace MivoVo.Tests
             scene.lighting.Exposure = 2;
             scene.renderSettings.Width = 640;
             scene.background.UseBackground = true;
-            scene.userData["owner"] = "tests";
+            scene.userData["owner"] = "tésts";
             return scene;
         }
 
@@ -88,7 +88,7 @@ namespace MivoVo.Tests
             Assert.Equal(2, read.lighting.Exposure);
             Assert.Equal(640, read.renderSettings.Width);
             Assert.True(read.background.UseBackground);
-            Assert.Equal("tests", read.userData["owner"]);
+            Assert.Equal("tésts", read.userData["owner"]);
         }
 
         [Fact]
