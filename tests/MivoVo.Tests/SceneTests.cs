@@ -137,6 +137,10 @@ namespace MivoVo.Tests
                 Assert.Empty(meshesOnly.Materials);
                 Assert.Empty(meshesOnly.Instances);
                 Assert.Equal(WhatBits.All, meshesOnly.m_ReadBits);
+                Scene materialsOnly = Scene.CreateFromString(scene.WriteSceneToString(WhatBits.Materials));
+                Assert.True(materialsOnly.Materials.ContainsKey("Brick"));
+                Assert.Empty(materialsOnly.Meshes);
+                Assert.Empty(materialsOnly.Layers);
             }
             finally
             {
