@@ -78,6 +78,7 @@ namespace MivoVo.Tests
                 Assert.Equal(Rgbe(0, 129), image[1][7].z, 3);
                 Assert.Equal(Rgbe(32, 129), image[0][2].z, 3);
                 Assert.Equal(new System.Drawing.Size(16, 8), sky.ToBitmap(16, 8).Size);
+                Assert.Null(new Hdr(scene, "broken") { m_Data = flat.Take(flat.Length - 8).ToArray() }.Load(out w, out h));
 
                 scene.Hdris.Add(rleFile, sky);
                 scene.sky.Type = SkyType.Hdr;
@@ -153,6 +154,11 @@ namespace MivoVo.Tests
             float[] scan = about0.GetScanline(0.25f, 4);
             Assert.Equal(scan[1], scan[3], 2);
             Assert.Equal(100, scan[0], 2);
+
+            string absolute = SceneTests.TempFile(".ies");
+            File.WriteAllLines(absolute, new[] { "TILT=NONE", "1 -1 1 3 1 2 2 0 0 0", "1 1 100", "0 90 180", "0", "1 1 1" });
+            Assert.False(new Goniometry(null).LoadIes(absolute));
+            File.Delete(absolute);
 
             Light light = new Light(null) { GoniometryName = "quadrant.ies", Goniometry = quadrant, Power = 10 };
             Assert.Equal(quadrant.lumens, light.PowerEx);

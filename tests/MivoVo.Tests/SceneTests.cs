@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using MivoVo;
 using Xunit;
 
@@ -109,6 +110,21 @@ namespace MivoVo.Tests
             }
             AssertFullScene(Scene.CreateFromString(scene.WriteSceneToString()));
             AssertFullScene(Scene.CreateFromString(Encoding.UTF8.GetString(scene.WriteSceneToUtf8())));
+        }
+
+        [Fact]
+        public void UnreadableScenesAreReportedWithoutThrowing()
+        {
+            Scene scene = new Scene();
+            Assert.Equal(0, scene.Read(TempFile()));
+            Assert.Equal(WhatBits.All, scene.m_ReadBits);
+            Assert.Null(Scene.CreateFromString("<ArScene><Major>"));
+            Assert.Null(Material.CreateFromString("not xml"));
+            Scene future = new Scene();
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<ArScene><Major>3</Major><Layer Name=\"L\"/></ArScene>");
+            Assert.Equal(0, future.Read(doc.DocumentElement));
+            Assert.Empty(future.Layers);
         }
 
         [Fact]
