@@ -243,7 +243,7 @@ namespace MivoVo {
         /// an optional cone cap. Returns 2 when hidden so children are skipped too.
         /// </summary>
         public int Draw(List<Turtle> _TBranch, PlantDrawGeometry g, PlantDrawNode n) {
-            if (!this.visible) return 2;  // Special result code to incdicate to the invoker to abandon child branches as well
+            if (!this.visible) return 2;  // Special result code: the invoker abandons child branches as well
             var mesh = new Mesh(g.s);
             mesh.Tag = this;
             g.meshes.Add(mesh);
@@ -453,7 +453,7 @@ namespace MivoVo {
                         // still pass bDraw down so their children are hidden as well.
                         bool bDraw = bVisible && (Level != 1 || !(g.Prune > bMin));
                         bDraw = bDraw && (!g.pruneA || !this.pruneA) && (!g.pruneB || !this.pruneB);
-                        if (bDraw) Draw(spine, g, newNode);
+                        if (bDraw && Draw(spine, g, newNode) == 2) bDraw = false;
                         if (this.child != null) child.Generate(spine, g, newNode, bDraw, Level + 1);
                     }
                     horzInc += PlusMinus(actBranchesPerNode, this.branchHorzStepPlusMinus * 0.5f);

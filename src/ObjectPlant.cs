@@ -446,7 +446,7 @@ namespace MivoVo
 			ReadElement(r, "Radius", ref m_Radius);
 			ReadElement(r, "Rotation", ref m_Rotation);
 			ReadElement(r, "Seed", ref m_Seed);
-			// Scale is not read or written, so it stays 1 after loading.
+			ReadElement(r, "Scale", ref m_Scale);
 			ReadElement(r, "PlantDef", ref m_defName);
 			ReadElement(r, "OverrideSeason", ref m_OverrideSeason);
 			ReadElement(r, "Season", ref m_Season);
@@ -467,6 +467,7 @@ namespace MivoVo
 			w.WriteElementString("Radius", XmlConvert.ToString(Radius));
 			w.WriteElementString("Rotation", XmlConvert.ToString(Rotation));
 			w.WriteElementString("Seed", XmlConvert.ToString(Seed));
+			w.WriteElementString("Scale", XmlConvert.ToString(Scale));
 			w.WriteElementString("PlantDef", DefName);
 			w.WriteElementString("OverrideSeason", XmlConvert.ToString(OverrideSeason));
 			w.WriteElementString("Season", XmlConvert.ToString(Season));

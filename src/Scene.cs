@@ -27,7 +27,7 @@ namespace MivoVo {
             Plants = new SceneDictionary<string, Plant>(this, WhatBits.Geometry | WhatBits.Plants);
             LegacyPlantDefs = new SceneDictionary<string, LegacyPlantDef>(this, WhatBits.PlantDefs);
             LegacyPlants = new SceneDictionary<string, LegacyPlant>(this, WhatBits.Geometry | WhatBits.Plants);
-            LegacyGroundcovers = new SceneDictionary<string, LegacyGroundcoverDef>(this, WhatBits.Geometry | WhatBits.Plants);
+            LegacyGroundcovers = new SceneDictionary<string, LegacyGroundcoverDef>(this, WhatBits.PlantDefs);
             InstanceDefs = new SceneDictionary<string, InstanceDef>(this, WhatBits.Geometry | WhatBits.InstanceDefs);
             Instances = new SceneDictionary<string, Instance>(this, WhatBits.Geometry | WhatBits.Instances);
             Textures = new SceneDictionary<string, TextureMap>(this, WhatBits.Textures);

@@ -332,10 +332,8 @@ namespace MivoVo
 			ReadElement (r, "Rotation", ref m_Rotation);
 			ReadElement (r, "Seed",     ref m_Seed);
 			ReadElement (r, "PlantDef", ref m_defName);
-			// Layer is read only when one is already set. A null layer means the plant takes its
-			// layer from its container.
-			if (m_Layer != null)
-				ReadElement (r, "Layer", ref m_Layer);
+			// A missing Layer leaves it null: the plant takes its layer from its container.
+			ReadElement (r, "Layer", ref m_Layer);
 			return 1;
 		}
 		public override int Write (XmlWriter w)

@@ -36,7 +36,7 @@ namespace MivoVo.Tests
             Scene scene = new Scene();
             PlantDef def = Tree(scene);
             scene.PlantDefs.Add(def.name, def);
-            scene.Plants.Add("Maple1", new Plant(scene) { Name = "Maple1", DefName = "Maple", Seed = 7 });
+            scene.Plants.Add("Maple1", new Plant(scene) { Name = "Maple1", DefName = "Maple", Seed = 7, Scale = 2 });
 
             Scene read = Scene.CreateFromString(scene.WriteSceneToString());
             PlantDef readDef = read.PlantDefs["Maple"];
@@ -46,6 +46,7 @@ namespace MivoVo.Tests
             Assert.IsType<LeafDef>(readDef.branches.child.child);
 
             Plant plant = read.Plants["Maple1"];
+            Assert.Equal(2, plant.Scale);
             PlantDrawGeometry g = plant.Generate();
             AssertFacesWithinPoints(g);
             Assert.Contains(g.meshes, m => m.Tag is LeafDef);
@@ -55,6 +56,8 @@ namespace MivoVo.Tests
             Assert.Equal(g.meshes.Last().m_Points.Last(), again.meshes.Last().m_Points.Last());
 
             BranchDefBase limb = readDef.branches.child;
+            limb.visible = false;
+            Assert.Same(readDef.branches, Assert.Single(plant.Generate().meshes).Tag);
             limb.name = " ";
             Assert.Equal("Branch", limb.name);
             Thread other = new Thread(() => limb.name = "Limb") { IsBackground = true };

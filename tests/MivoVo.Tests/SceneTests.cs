@@ -153,6 +153,10 @@ namespace MivoVo.Tests
                 Assert.Empty(meshesOnly.Materials);
                 Assert.Empty(meshesOnly.Instances);
                 Assert.Equal(WhatBits.All, meshesOnly.m_ReadBits);
+                Scene plantDefsOnly = new Scene();
+                plantDefsOnly.Read(file, WhatBits.PlantDefs);
+                Assert.Equal(12, plantDefsOnly.LegacyGroundcovers["Grass"].Density);
+                Assert.Empty(plantDefsOnly.LegacyPlants);
                 Scene materialsOnly = Scene.CreateFromString(scene.WriteSceneToString(WhatBits.Materials));
                 Assert.True(materialsOnly.Materials.ContainsKey("Brick"));
                 Assert.Empty(materialsOnly.Meshes);
@@ -332,7 +336,7 @@ namespace MivoVo.Tests
             LegacyPlantDef def = new LegacyPlantDef(scene) { Name = "Palm", Type = "Groundcover", m_FrondTexture = "frond.png", LeafHighlight = 0.3f };
             def.m_Order.Add(new LegacyPlantOrder { m_a1 = 1.5f, m_nBranches = 4 });
             scene.LegacyPlantDefs.Add(def.Name, def);
-            scene.LegacyPlants.Add("Palm1", new LegacyPlant(scene) { Name = "Palm1", DefName = "Palm", Location = new Vec3(1, 2, 0), Scale = 2 });
+            scene.LegacyPlants.Add("Palm1", new LegacyPlant(scene) { Name = "Palm1", DefName = "Palm", Location = new Vec3(1, 2, 0), Scale = 2, Layer = "Trees" });
 
             Scene read = Scene.CreateFromString(scene.WriteSceneToString());
             LegacyPlantDef d = read.LegacyPlantDefs["Palm"];
@@ -342,6 +346,7 @@ namespace MivoVo.Tests
             LegacyPlant p = read.LegacyPlants["Palm1"];
             Assert.Equal(new Vec3(1, 2, 0), p.Location);
             Assert.Equal(2, p.Scale);
+            Assert.Equal("Trees", p.Layer);
             Assert.True(p.IsGroundcover());
         }
     }
