@@ -619,6 +619,7 @@ namespace MivoVo
 			ReadElement(n, "Width", ref m_Width);
 			ReadElement(n, "Height", ref m_Height);
 			ReadElement(n, "ProjectionType", ref m_ProjectionType);
+			ReadElement(n, "DoubleSided", ref m_DoubleSided);
 
 			return 1;
 		}
@@ -633,6 +634,7 @@ namespace MivoVo
 			w.WriteElementString("Height", System.Xml.XmlConvert.ToString(Height));
 			w.WriteElementString("Width", System.Xml.XmlConvert.ToString(Width));
 			w.WriteElementString("ProjectionType", this.ProjectionType.ToString());
+			w.WriteElementString("DoubleSided", DoubleSided.ToString().ToLowerInvariant());
 			w.WriteEndElement();
 			return 1;
 		}

@@ -297,19 +297,22 @@ namespace MivoVo
 			{
 				((m_Mapping[0] as StandardMapping)).Read(sm);
 			}
-			XmlNodeList um_list = n.SelectNodes("UVMapping");
+			// UV and UVQ mappings are read in document order, which is their list order.
+			XmlNodeList um_list = n.SelectNodes("UVMapping|UVQMapping");
 			foreach (XmlNode um_node in um_list)
 			{
-				UVMapping uvMapping;
-				AddMapping(out uvMapping);
-				uvMapping.Read(um_node);
-			}
-			XmlNodeList uq_list = n.SelectNodes("UVQMapping");
-			foreach (XmlNode uq_node in uq_list)
-			{
-				UVQMapping uvqMapping;
-				AddMapping(out uvqMapping);
-				uvqMapping.Read(uq_node);
+				if (um_node.Name == "UVMapping")
+				{
+					UVMapping uvMapping;
+					AddMapping(out uvMapping);
+					uvMapping.Read(um_node);
+				}
+				else
+				{
+					UVQMapping uvqMapping;
+					AddMapping(out uvqMapping);
+					uvqMapping.Read(um_node);
+				}
 			}
 
 			XmlNodeList de_node = n.SelectNodes("Decal");

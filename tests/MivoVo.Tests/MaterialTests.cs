@@ -188,6 +188,10 @@ namespace MivoVo.Tests
             Assert.Equal(0, mirror.GetThumbnail(20).GetPixel(10, 10).R);
             mirror.Reflections.Value = 1;
             Assert.True(mirror.GetThumbnail(20).GetPixel(10, 10).R > 100);
+            mirror.Color.RGB = new Vec3(0.2f, 0.4f, 0.6f);
+            mirror.Reflections.Value = 0.5f;
+            Color blue = mirror.GetThumbnail(20).GetPixel(10, 10);
+            Assert.True(blue.B > blue.G && blue.G > blue.R && blue.R > 51, blue.ToString());
         }
 
         [Fact]
@@ -203,8 +207,11 @@ namespace MivoVo.Tests
             UVQMapping uvq;
             Assert.Equal(2, mesh.AddMapping(out uvq));
             uvq.m_UVQ.Add(new Vec3(0.5f, 0.5f, 1));
+            UVMapping last;
+            Assert.Equal(3, mesh.AddMapping(out last));
+            last.Scale = new Vec2(4, 5);
             mesh.AddDecal(new Decal(scene) { Name = "Logo", Mat = "Paint", Mapping = new DecalPlanarMapping(scene) { Depth = 0.5f } });
-            mesh.AddDecal(new Decal(scene) { Name = "Label", Mapping = new DecalCylindricalMapping(scene) { Height = 2 } });
+            mesh.AddDecal(new Decal(scene) { Name = "Label", Mapping = new DecalCylindricalMapping(scene) { Height = 2, DoubleSided = true } });
             var decalUV = new DecalUVMapping(scene);
             decalUV.m_UV.Add(new Vec2(0.25f, 0.75f));
             mesh.AddDecal(new Decal(scene) { Name = "Sticker", Mapping = decalUV });
@@ -213,17 +220,19 @@ namespace MivoVo.Tests
             Scene read = Scene.CreateFromString(scene.WriteSceneToString());
             Assert.NotNull(read);
             Mesh m = read.Meshes["Sign"];
-            Assert.Equal(3, m.NumMappings());
+            Assert.Equal(4, m.NumMappings());
             Assert.Equal(MappingProjection.Planar, m.DefaultMapping().Projection);
             var readUV = (UVMapping)m.Mapping(1);
             Assert.Equal(new Vec2(1, 0), readUV.m_UV[1]);
             Assert.Equal(new Vec2(2, 3), readUV.Scale);
             Assert.Equal(new Vec3(0.5f, 0.5f, 1), ((UVQMapping)m.Mapping(2)).m_UVQ.Single());
-            Assert.Null(m.Mapping(3));
+            Assert.Equal(new Vec2(4, 5), ((UVMapping)m.Mapping(3)).Scale);
+            Assert.Null(m.Mapping(4));
             Assert.Equal(new[] { "Logo", "Label", "Sticker" }, m.m_Decals.Select(d => d.Name).ToArray());
             Assert.Equal("Paint", m.m_Decals[0].Mat);
             Assert.Equal(0.5f, ((DecalPlanarMapping)m.m_Decals[0].Mapping).Depth);
             Assert.Equal(2, ((DecalCylindricalMapping)m.m_Decals[1].Mapping).Height);
+            Assert.True(((DecalCylindricalMapping)m.m_Decals[1].Mapping).DoubleSided);
             Assert.Equal(new Vec2(0.25f, 0.75f), ((DecalUVMapping)m.m_Decals[2].Mapping).m_UV.Single());
             Assert.NotNull(read.WriteSceneToString());
         }
