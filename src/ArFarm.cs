@@ -470,7 +470,7 @@ namespace MivoVo
             int index = 0;
             foreach (string d in DirList)
             {
-                Jobs[index++] = System.IO.Path.GetFileNameWithoutExtension(d).Substring("ArJob-".Length);
+                Jobs[index++] = System.IO.Path.GetFileName(d).Substring("ArJob-".Length);
             }
             return Jobs;
         }
@@ -575,8 +575,8 @@ namespace MivoVo
             try
             {
                 // strip off "ArJob-" from root name
-                if (System.IO.Path.GetFileNameWithoutExtension(folder).Substring(0, 6) == "ArJob-")
-                    return System.IO.Path.GetFileNameWithoutExtension(folder).Substring("ArJob-".Length);
+                if (System.IO.Path.GetFileName(folder).Substring(0, 6) == "ArJob-")
+                    return System.IO.Path.GetFileName(folder).Substring("ArJob-".Length);
                 else
                     return "";
             }

@@ -245,8 +245,7 @@ namespace MivoVo
                             // RGBE decoding gives (mantissa + 0.5) * 2^(E-136). E=136 gives a
                             // factor of 1, and E=134 gives 0.25, before the 683 scale.
                             int e = scanline[iLine + 3] - 128 - 8;
-                            double denom = (ulong)1 << Math.Abs(e);
-                            denom = e >= 0 || denom == 0 ? denom : 1 / denom;
+                            double denom = Math.Pow(2, e);
                             // With my hdr's - avg value is 30 max of 48k*48k*48k. Pixels are about 5k - model was designed for pixels up to 100k, so just average that
                             denom *= 683;
                             image[row][x][0] = (float)((scanline[iLine + 0] + 0.5) * denom);

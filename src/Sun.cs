@@ -318,8 +318,9 @@ namespace MivoVo
             double cosLat = Math.Cos(latRad);
             double sinLat = Math.Sin(latRad);
             alt = (float)Math.Asin(sinLat * sinDelta + cosLat * cosDelta * cosCorerctionTerm);
-            // Divides by cos(alt), which reaches zero when the sun is straight overhead.
-            az = (float)Math.Acos((cosDelta * cosCorerctionTerm * sinLat - sinDelta * cosLat) / Math.Cos(alt));
+            // Divides by cos(alt), which reaches zero when the sun is straight overhead. alt is
+            // rounded to float, so the quotient is kept within [-1, 1] for Acos.
+            az = (float)Math.Acos(Math.Max(-1d, Math.Min(1d, (cosDelta * cosCorerctionTerm * sinLat - sinDelta * cosLat) / Math.Cos(alt))));
             // Before solar noon the azimuth is made negative, so morning and afternoon positions
             // differ in sign.
             if ((correctionTerm < 0 && correctionTerm > -Math.PI) || (correctionTerm > Math.PI))

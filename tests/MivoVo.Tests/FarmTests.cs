@@ -23,7 +23,7 @@ namespace MivoVo.Tests
                 Assert.True(Directory.Exists(Path.Combine(folder, "Internal", "Jobs")));
                 Assert.True(Directory.Exists(Path.Combine(folder, "Output")));
 
-                string job = farm.AddJob("-test");
+                string job = farm.AddJob("-stairs_v2.1");
                 Assert.Equal("Idle", farm.JobState(job));
                 FarmEventArgs created = null;
                 ManualResetEvent raised = new ManualResetEvent(false);

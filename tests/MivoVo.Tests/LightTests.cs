@@ -32,6 +32,11 @@ namespace MivoVo.Tests
             Assert.InRange(Utils.Degrees(alt), 24.1f, 26.1f);
             // measured from south, negative towards the east: 82.07 from north is -97.93
             Assert.InRange(Utils.Degrees(az), -99.9f, -95.9f);
+
+            // the minute nearest solar noon, where the rounded altitude once pushed Acos past 1
+            sun.Date = new DateTime(2021, 5, 19, 13, 6, 0);
+            sun.GetSunAngles(out az, out alt);
+            Assert.InRange(Utils.Degrees(az), -5f, 5f);
         }
 
         static byte[] HdrFile(int width, int height, Func<int, int, byte[]> scanline)
@@ -51,8 +56,8 @@ namespace MivoVo.Tests
         [Fact]
         public void FlatAndRunLengthEncodedHdrImagesLoadAndEmbedInTheScene()
         {
-            // flat: 4 pixels a row, row y has red mantissa 10 * (y + 1) and exponent 130
-            byte[] flat = HdrFile(4, 2, (w, y) => Enumerable.Range(0, w).SelectMany(x => new byte[] { (byte)(10 * (y + 1)), (byte)x, 0, 130 }).ToArray());
+            // flat: 4 pixels a row, row y has red mantissa 10 * (y + 1) and exponent 130, but 70 at x = 1
+            byte[] flat = HdrFile(4, 2, (w, y) => Enumerable.Range(0, w).SelectMany(x => new byte[] { (byte)(10 * (y + 1)), (byte)x, 0, (byte)(x == 1 ? 70 : 130) }).ToArray());
             // run-length encoded: 8 pixels a row, every plane one run of 8
             byte[] rle = HdrFile(8, 2, (w, y) => new byte[] { 2, 2, 0, 8, 0x88, 128, 0x88, 64, 0x88, (byte)(32 * y), 0x88, 129 });
             string flatFile = SceneTests.TempFile(".hdr"), rleFile = SceneTests.TempFile(".hdr");
@@ -69,6 +74,7 @@ namespace MivoVo.Tests
                 Assert.Equal(Rgbe(10, 130), image[1][0].x, 3);
                 Assert.Equal(Rgbe(20, 130), image[0][3].x, 3);
                 Assert.Equal(Rgbe(3, 130), image[0][3].y, 3);
+                Assert.InRange(image[1][1].x / Rgbe(10, 70), 0.999f, 1.001f);
 
                 Hdr sky = Hdr.Create(scene, rleFile);
                 image = sky.Load(out w, out h);
