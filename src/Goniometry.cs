@@ -189,11 +189,10 @@ namespace MivoVo
 				float fi = 0.0f;
 				float fj = 0.0f;
 				Vert = (float)Math.Abs(Vert);
-				// Directions outside the measured vertical range give 0, including exactly the
-				// last angle.
+				// Directions outside the measured vertical range give 0.
 				if (Vert < vAngles[0])
 					return 0;
-				if (Vert >= vAngles[vAngles.Length - 1])
+				if (Vert > vAngles[vAngles.Length - 1])
 					return 0;
 				for (int i = 0; i < vAngles.Length - 1; i++)
 				{

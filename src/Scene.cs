@@ -212,11 +212,10 @@ namespace MivoVo {
         }
 
         /// <summary>
-        /// The key used is tm.Name, so if Create normalizes the file name, later lookups by the raw
-        /// FileName can miss the entry and create a duplicate.
+        /// The key used is tm.Name, the file name that Create gives the map, so the lookup uses it too.
         /// </summary>
         public TextureMap AddTextureMap( string FileName ) {
-            TextureMap tm = GetTextureMap( FileName );
+            TextureMap tm = GetTextureMap( Path.GetFileName(FileName) );
             if (tm == null) { // Texture::Create and Texture::Read( texNode)
                 tm = TextureMap.Create( this, FileName );
                 Textures.Add(tm.Name, tm);
@@ -474,12 +473,14 @@ namespace MivoVo {
         /// key wins.
         /// </summary>
         public int Read(XmlNode r, WhatBits what = WhatBits.All) {
-            m_ReadBits = what;
             // Major is read before anything else because it decides whether the rest of the
-            // document is understood at all.
-            SceneObject.ReadElement(r, "Major", ref m_Major);
-            if (Major > 2)
+            // document is understood at all; the scene is left untouched when it is not.
+            int major = m_Major;
+            SceneObject.ReadElement(r, "Major", ref major);
+            if (major > 2)
                 return 0;
+            m_Major = major;
+            m_ReadBits = what;
             // CreatingScene stays true while the objects are being populated. It is cleared only
             // on the normal exit path, so an exception escaping from here leaves it set.
             CreatingScene = true;
@@ -1174,8 +1175,8 @@ namespace MivoVo {
         }
 
         /// <summary>
-        /// The XmlWriter is closed only on success. If Write throws, the file handle is left for
-        /// the finalizer to release, and the partially written file stays on disk.
+        /// The XmlWriter is closed whether or not Write succeeds. If Write throws, the partially
+        /// written file stays on disk.
         /// </summary>
         public int Write(string filename, WhatBits what = WhatBits.All) {
             XmlWriterSettings settings = new XmlWriterSettings();
@@ -1184,9 +1185,9 @@ namespace MivoVo {
             settings.NewLineChars = "\r\n";
             settings.NewLineHandling = NewLineHandling.Replace;
             try {
-                XmlWriter w = XmlWriter.Create(filename, settings);
-                int retVal = Write(w, what);
-                w.Close();
+                int retVal;
+                using (XmlWriter w = XmlWriter.Create(filename, settings))
+                    retVal = Write(w, what);
                 IsChanged = WhatBits.None;
                 return retVal;
             }
@@ -1214,16 +1215,14 @@ namespace MivoVo {
         }
 
         /// <summary>
-        /// Returns null on any exception. A document with an unsupported Major still returns an
-        /// empty Scene, because the int result of Read is ignored.
+        /// Returns null on any exception and for a document with an unsupported Major.
         /// </summary>
         public static Scene CreateFromString(string s, WhatBits what = WhatBits.All) {
             try {
                 XmlDocument xml = new XmlDocument();
                 Utils.LoadStringIntoXmlDocument(xml, s);
                 Scene scene = new Scene();
-                scene.Read(xml.DocumentElement, what);
-                return scene;
+                return scene.Read(xml.DocumentElement, what) == 0 ? null : scene;
             }
             catch{
             }

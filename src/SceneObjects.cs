@@ -395,11 +395,12 @@ namespace MivoVo
 		public Light (Light lt, Scene s) : base (s)
 		{
 			m_MeshList = new List<Mesh>();	// C# init lets derived classes overwrite it
-			// Name and Channel are not copied here. The copy keeps the Name value of null and no
-			// channel.
+			Name = lt.Name;
+			Channel = lt.Channel;
 			userID = lt.userID;
 			On = lt.On;
 			Power = lt.Power;
+			PowerUnits = lt.PowerUnits;
 			Beam = lt.Beam;
 			// The copy gets its own colour object owned by this light, so editing it leaves lt
 			// untouched. The MaterialMap reference itself is shared.
@@ -411,9 +412,8 @@ namespace MivoVo
 			CustomDirection = lt.CustomDirection;
 			XAxis = lt.XAxis;
 			GoniometryName = lt.GoniometryName;
-			// Unlike the other fields, this is not copied from lt. A copy always takes its power
-			// from the goniometry when one is present.
-			GetPowerFromGoniometry = true;
+			Goniometry = lt.Goniometry;
+			GetPowerFromGoniometry = lt.GetPowerFromGoniometry;
 		}
 		public override void SetDirty (WhatBits b = Scene.Lines | Scene.Add, bool ChangedOnly = false)
 		{

@@ -137,6 +137,8 @@ namespace MivoVo.Tests
             Assert.Equal(Goniometry.Symmetry.Constant, uniform.symmetry);
             Assert.Equal(1, uniform.lumens / (fourPi * 100), 3);
             Assert.Equal(100, uniform.candelas);
+            // the last measured vertical angle is still inside the table
+            Assert.All(uniform.GetScanline(1, 4), v => Assert.Equal(100, v, 2));
 
             Goniometry quadrant = Ies(2, "0 45 90", 50, 100, 150);
             Assert.Equal(Goniometry.Symmetry.Quadrant, quadrant.symmetry);

@@ -158,6 +158,8 @@ namespace MivoVo.Tests
                     Assert.Equal(3, t.Map.Width);
                     Assert.Same(t, m.GetTexture(t.Name));
                 }
+                Scene owner = new Scene();
+                Assert.Same(owner.AddTextureMap(file), owner.AddTextureMap(file));
             }
             finally
             {

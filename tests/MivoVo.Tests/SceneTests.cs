@@ -125,6 +125,27 @@ namespace MivoVo.Tests
             doc.LoadXml("<ArScene><Major>3</Major><Layer Name=\"L\"/></ArScene>");
             Assert.Equal(0, future.Read(doc.DocumentElement));
             Assert.Empty(future.Layers);
+            Assert.Null(Scene.CreateFromString(doc.OuterXml));
+
+            // A rejected newer file leaves the scene as it was: unmasked, and still version 2.
+            Assert.Equal(0, future.Read(doc.DocumentElement, WhatBits.Materials));
+            future.Layers.Add("Walls", new Layer(future) { Name = "Walls" });
+            Assert.Equal("Walls", Scene.CreateFromString(future.WriteSceneToString()).Layers.Single().Key);
+
+            // A failed save releases the file, so the next save of it succeeds.
+            string file = TempFile();
+            try
+            {
+                future.userData["bad key"] = "x";
+                Assert.Equal(0, future.Write(file));
+                future.userData.Clear();
+                Assert.Equal(1, future.Write(file));
+                Assert.Equal(1, new Scene().Read(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
