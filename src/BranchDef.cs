@@ -146,9 +146,8 @@ namespace MivoVo {
         // old: the object we're copying from
         // bSibs: if true, continue down the sib chain, making a copy of each. Most frequently used to copy a trunk's branch hierarchy
         public static BranchDef Branch(BranchDef parent, Scene s, BranchDef old, bool bSibs = false) {
-            // Deep copy. Siblings stay under the same parent; old's children are copied under old
-            // as parent, so the parent links in copied children point at the source branch rather
-            // than at Ret.
+            // Deep copy. Siblings stay under the same parent; old's children are copied under Ret
+            // as parent.
             BranchDef  Ret = new BranchDef(s);
             Ret.parent = parent;
             // Copy is used on purpose: it carries settings but no links, so the links set here and
@@ -160,7 +159,7 @@ namespace MivoVo {
             if (bSibs && old.sib != null)
                 Ret.sib = (old.sib is BranchDef) ? Branch(parent, s, (BranchDef)old.sib, true) : (BranchDefBase)LeafDef.Leaf(parent, s, (LeafDef)old.sib, true);
             if (old.child != null)
-                Ret.child = (old.child is BranchDef) ? Branch(old, s, (BranchDef)old.child, true) : (BranchDefBase)LeafDef.Leaf(old, s, (LeafDef)old.child, true);
+                Ret.child = (old.child is BranchDef) ? Branch(Ret, s, (BranchDef)old.child, true) : (BranchDefBase)LeafDef.Leaf(Ret, s, (LeafDef)old.child, true);
             return Ret;
         }
 

@@ -61,7 +61,7 @@ namespace MivoVo {
 
         /// <summary>
         /// Copies settings only; the child, sib, parent and rand links are left as they are.
-        /// Visible is always reset to true and branchZOffset is not copied.
+        /// Visible is always reset to true.
         /// </summary>
         public void Copy(BranchDefBase old) {
             this.frontMaterial = old.frontMaterial;
@@ -74,6 +74,7 @@ namespace MivoVo {
             this.branchMin = old.branchMin;
             this.branchMax = old.branchMax;
             this.branchOffset = old.branchOffset;
+            this.branchZOffset = old.branchZOffset;
             this.branchProbability = old.branchProbability;
 
             this.branchVertMin = old.branchVertMin;
@@ -83,6 +84,8 @@ namespace MivoVo {
             this.branchHorzInitialPlusMinus = old.branchHorzInitialPlusMinus;
             this.branchHorzStep = old.branchHorzStep;
             this.branchHorzStepPlusMinus = old.branchHorzStepPlusMinus;
+            this.pruneA = old.pruneA;
+            this.pruneB = old.pruneB;
             // Goes through the name setter, so the copy is marked dirty and a blank name is
             // ignored.
             this.name = old.name;

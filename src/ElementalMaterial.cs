@@ -180,6 +180,7 @@ namespace MivoVo
             emNew.BumpTex = em.BumpTex;
             emNew.Illuminant = em.Illuminant;
             emNew.IsDecal = em.IsDecal;
+            emNew.IsPlant = em.IsPlant;
             emNew.Roughness = em.Roughness;
             if (c != null)
                 SetMaterialColor(emNew, c);

@@ -609,6 +609,8 @@ namespace MivoVo
 
         public virtual void BeginRead(XmlNode c)
         {
+            if (m_TempTextures != null)
+                return;
             m_TempTextures = new System.Collections.Generic.Dictionary<string, TextureMap>();
             foreach (XmlNode n in c.SelectNodes("TextureMap"))
             {

@@ -40,8 +40,7 @@ namespace MivoVo
             return ret;
         }
         /// <summary>
-        /// Rotation is not copied, so a clone keeps its default rotation of 0; the texture is
-        /// shared by reference, not duplicated.
+        /// The texture is shared by reference, not duplicated.
         /// </summary>
         public void Copy(MaterialMap dest)
         {
@@ -51,6 +50,7 @@ namespace MivoVo
             dest.TileHeight = TileHeight;
             dest.Texture = Texture;
             dest.MappingChannel = MappingChannel;
+            dest.Rotation = Rotation;
         }
 
         public MaterialMap Clone()
@@ -254,8 +254,7 @@ namespace MivoVo
         }
         /// <summary>
         /// Reads a self-contained map whose texture data is stored inline; returns 0 as soon as the
-        /// "Texture" or "TextureMap" element is missing or the texture fails to read. Rotation is
-        /// not read here.
+        /// "Texture" or "TextureMap" element is missing or the texture fails to read.
         /// </summary>
         public int ReadInPlace(XmlNode n)
         {
@@ -275,11 +274,12 @@ namespace MivoVo
             ReadElement(n, "TileHeight", ref m_TileHeight);
             ReadElement(n, "AlphaUsage", ref m_AlphaUsage);
             ReadElement(n, "MappingChannel", ref m_MappingChannel);
+            ReadElement(n, "Rotation", ref m_Rotation);
             return 1;
         }
         /// <summary>
         /// Writes the texture inline so ReadInPlace can rebuild it without the material's texture
-        /// list; Rotation is not written.
+        /// list.
         /// </summary>
         public int WriteInPlace(XmlWriter w)
         {
@@ -297,6 +297,7 @@ namespace MivoVo
             w.WriteElementString("TileHeight", XmlConvert.ToString(TileHeight));
             w.WriteElementString("AlphaUsage", AlphaUsage.ToString());
             w.WriteElementString("MappingChannel", XmlConvert.ToString(MappingChannel));
+            w.WriteElementString("Rotation", XmlConvert.ToString(Rotation));
             return 1;
         }
     }

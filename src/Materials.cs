@@ -649,8 +649,8 @@ namespace MivoVo
             {
                 Blend = ScalarTex.Create(m_Scene, this, node);
             }
-            EndRead();
             base.Read(n);
+            EndRead();
             return 1;
         }
 

@@ -13,10 +13,9 @@ namespace MivoVo {
         #region Copying
 
         public void Copy(SeasonalProps old) {
-            // The arrays are shared, not copied, so writing into one object's _P or _S also
-            // changes the other.
-            this._P = old._P;
-            this._S = old._S;
+            // The arrays are copied, so each object's _P and _S can be edited separately.
+            this._P = (float[])old._P.Clone();
+            this._S = (float[])old._S.Clone();
         }
         #endregion
         #region Eval at a seasonal level

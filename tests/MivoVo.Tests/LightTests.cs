@@ -184,6 +184,9 @@ namespace MivoVo.Tests
             scene.Goniometries.Add(g.Name, new WeakReference(g));
             Light spot = new Light(scene) { userID = "S1", Name = "Spot", Beam = 40, Channel = "Warm", GoniometryName = g.Name, Goniometry = g };
             spot.ColorT.RGB = new Vec3(1, 0.5f, 0.25f);
+            TextureMap glowMap = new TextureMap(scene, "glow.png") { Map = InternalBitmap.Create(new byte[] { 255, 255, 255, 255 }, 1, 1) };
+            spot.ColorT.MaterialMap = new MaterialMap(scene) { Texture = glowMap, Rotation = 90 };
+            spot.PowerUnits = LightPowerUnits.CandelasPerMeterSquared;
             scene.Lights.Add("S1", spot);
             var glow = (StandardMaterial)Material.Create(scene, MaterialType.Standard, "Glow");
             glow.Illuminant = new MaterialLight(scene) { Power = 500 };
@@ -200,6 +203,7 @@ namespace MivoVo.Tests
             Assert.Equal(new Vec3(1, 0.5f, 0.25f), l.ColorT.RGB);
             Assert.True(l.IsGoniometric);
             Assert.Equal(g.lumens, l.PowerEx, 1);
+            Assert.Equal(90, l.ColorT.MaterialMap.Rotation);
             MaterialLight readGlow = ((StandardMaterial)read.Materials["Glow"]).Illuminant;
             Assert.Equal(500, readGlow.Power);
             Assert.Equal(LightPowerUnits.CandelasPerMeterSquared, readGlow.PowerUnits);
@@ -212,6 +216,16 @@ namespace MivoVo.Tests
             Light copy = Light.CreateFromString(spot.WriteToString(), new Scene());
             Assert.Equal("Spot", copy.Name);
             Assert.Equal(40, copy.Beam);
+            Assert.Equal(90, copy.ColorT.MaterialMap.Rotation);
+
+            // A copy made in code keeps the name, channel, power units and goniometry of its source.
+            Light duplicate = new Light(spot, scene);
+            Assert.Equal("Spot", duplicate.Name);
+            Assert.Equal("Warm", duplicate.Channel);
+            Assert.Equal(LightPowerUnits.CandelasPerMeterSquared, duplicate.PowerUnits);
+            Assert.Equal(g.lumens, duplicate.PowerEx);
+            spot.GetPowerFromGoniometry = false;
+            Assert.False(new Light(spot, scene).GetPowerFromGoniometry);
             Lighting lighting = Lighting.CreateFromString(scene.lighting.WriteToString(), new Scene());
             Assert.True(lighting.NightMode);
             Scene other = new Scene();

@@ -84,10 +84,12 @@ namespace MivoVo.Tests
             standard.Roughness.Value = 0.3f;
             standard.Color.RGB = new Vec3(0, 1, 0);
             AddColorTexture(standard);
+            standard.IsPlant = true;
             var newMetal = (MetallicMaterial)Make(MaterialType.Metal);
             ElementalMaterial.ChangeMaterialType(standard, newMetal);
             Assert.Equal(new Vec3(0, 1, 0), newMetal.Color.RGB);
             Assert.Equal(0.3f, newMetal.Roughness.Value);
+            Assert.True(newMetal.IsPlant);
             Assert.NotNull(newMetal.GetTexture("brick.png"));
             Assert.NotNull(RoundTrip(newMetal).Color.MaterialMap.Texture);
         }
@@ -95,7 +97,7 @@ namespace MivoVo.Tests
         [Fact]
         public void CompositeChildrenKeepTheirTextures()
         {
-            foreach (MaterialType type in new[] { MaterialType.Blended, MaterialType.Coated })
+            foreach (MaterialType type in new[] { MaterialType.Blended, MaterialType.Coated, MaterialType.Tile, MaterialType.SolidTexture })
             {
                 var composite = (BinaryMaterial)Material.Create(null, type, "Composite");
                 AddColorTexture((ElementalMaterial)composite.FirstChild);
@@ -105,6 +107,14 @@ namespace MivoVo.Tests
                 Material again = Material.CreateFromString(read.WriteToString());
                 AssertTexturePixels(((ElementalMaterial)((BinaryMaterial)again).FirstChild).Color.MaterialMap.Texture);
             }
+
+            // The blend mask stays held by the loaded material, through a collection and another save.
+            var blended = (BlendedMaterial)Material.Create(null, MaterialType.Blended, "Mix");
+            Assert.Equal(1, blended.Blend.AddTexture(blended, "/textures/mask.png", Pixels, 2, 1));
+            var loaded = (BlendedMaterial)Material.CreateFromString(blended.WriteToString());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            AssertTexturePixels(((BlendedMaterial)Material.CreateFromString(loaded.WriteToString())).Blend.MaterialMap.Texture);
         }
 
         [Fact]
@@ -127,6 +137,8 @@ namespace MivoVo.Tests
             Assert.Equal(0.2f, read.DisplacementTex.Displacement);
             Assert.Equal(0.1f, read.DisplacementTex.Offset);
             Assert.Same(read.Color.MaterialMap.Texture, read.DisplacementTex.Texture);
+            brick.Color.MaterialMap.Rotation = 45;
+            Assert.Equal(45, brick.Color.MaterialMap.Clone().Rotation);
             Assert.NotNull(read.WriteToString());
 
             InternalBitmap bitmap = InternalBitmap.Create(Pixels, 2, 1);

@@ -64,6 +64,18 @@ namespace MivoVo.Tests
             other.Start();
             Assert.True(other.Join(5000));
             Assert.Equal("Limb", limb.name);
+
+            // a deep copy can be edited apart from its source, and its children hang under it
+            BranchDef trunk = def.branches;
+            trunk.branchZOffset = 0.5f;
+            trunk.pruneA = trunk.pruneB = true;
+            BranchDef copy = BranchDef.Branch(null, scene, trunk, true);
+            Assert.Equal(0.5f, copy.branchZOffset);
+            Assert.True(copy.pruneA && copy.pruneB);
+            copy.seasonalProps._P[2] = 0;
+            Assert.Equal(1, trunk.seasonalProps._P[2]);
+            Assert.Same(copy, copy.child.parent);
+            Assert.Same(copy.child, copy.child.child.parent);
         }
 
         [Fact]
