@@ -194,7 +194,7 @@ namespace MivoVo
                 else
                     return;
             }
-            else if (ext == "" && System.IO.Path.GetFileNameWithoutExtension(e.FullPath).StartsWith("ArJob-") && IsOutput(e.FullPath))
+            else if (System.IO.Path.GetFileName(e.FullPath).StartsWith("ArJob-") && IsOutput(e.FullPath))
             {
                 args.JobName = JobNameFromJobFolder(e.FullPath);
                 if (args.JobName == "")
@@ -206,7 +206,7 @@ namespace MivoVo
                 else
                     return;
             }
-            else if (ext == "" && System.IO.Path.GetFileNameWithoutExtension(e.FullPath).StartsWith("ArJob-") && !IsOutput(e.FullPath))
+            else if (System.IO.Path.GetFileName(e.FullPath).StartsWith("ArJob-") && !IsOutput(e.FullPath))
             {
                 args.JobName = JobNameFromJobFolder(e.FullPath);
                 if (args.JobName == "")
@@ -261,11 +261,9 @@ namespace MivoVo
             {
                 try
                 {
-                    // The registry is read again on every access unless the cached value is the
-                    // empty string, so after an empty value has been read it is not looked up
-                    // again for this instance.
-                    if (_FarmFolder == null || _FarmFolder != "")
-                        _FarmFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\MivoVo\ArFarm", "FarmPath", "").ToString();
+                    // The registry is read again on every access, so a path set through another
+                    // instance is seen here too.
+                    _FarmFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\MivoVo\ArFarm", "FarmPath", "").ToString();
                     return _FarmFolder;
                 }
                 catch { return ""; }

@@ -547,7 +547,7 @@ namespace MivoVo
                 float q = HSV.z * (1.0f - (HSV.y * hue));
                 float t = HSV.z * (1.0f - (HSV.y * (1.0f - hue)));
 
-                switch (i)
+                switch (i % 6)
                 {
                     case 0:
                         RGB.x = HSV.z;
@@ -574,7 +574,7 @@ namespace MivoVo
                         RGB.y = p;
                         RGB.z = HSV.z;
                         break;
-                    // Sector 5, and any i outside 0..4 such as H=360, lands here.
+                    // Sector 5 lands here; H=360 wraps to sector 0.
                     default:
                         RGB.x = HSV.z;
                         RGB.y = p;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -18,24 +19,30 @@ namespace MivoVo.Tests
             Directory.CreateDirectory(folder);
             try
             {
+                // a farm object made before the farm is set up sees the path once another sets it
+                farm.FarmFolder = "";
+                ArFarm monitor = new ArFarm();
+                Assert.Equal("", monitor.FarmFolder);
                 farm.FarmFolder = folder;
+                Assert.Equal(folder, monitor.FarmFolder);
                 Assert.True(farm.VerifyFarm());
                 Assert.True(Directory.Exists(Path.Combine(folder, "Internal", "Jobs")));
                 Assert.True(Directory.Exists(Path.Combine(folder, "Output")));
 
+                var raised = new ConcurrentDictionary<FarmEventType, string>();
+                farm.FarmEvent += (s, e) => raised[e.EventType] = e.JobName;
+                Assert.True(farm.EnableEvents(null));
                 string job = farm.AddJob("-stairs_v2.1");
                 Assert.Equal("Idle", farm.JobState(job));
-                FarmEventArgs created = null;
-                ManualResetEvent raised = new ManualResetEvent(false);
-                farm.FarmEvent += (s, e) => { if (e.EventType == FarmEventType.TaskCreated) { created = e; raised.Set(); } };
-                Assert.True(farm.EnableEvents(null));
+                Assert.True(SpinWait.SpinUntil(() => raised.ContainsKey(FarmEventType.JobCreated), 10000));
+                Assert.Equal(job, raised[FarmEventType.JobCreated]);
                 Assert.True(farm.AddTask("T1", job, new FarmTask { m_SceneFile = "room.ArScene", m_Width = 640, m_Iterations = 50 }));
                 Assert.True(farm.AddTask("T2", job, new FarmTask { m_SceneFile = "room.ArScene", m_Width = 320 }));
                 farm.StartJob(job, DateTime.Now);
                 Assert.Equal("Active", farm.JobState(job));
                 Assert.Contains(job, farm.GetJobs());
-                Assert.True(raised.WaitOne(10000));
-                Assert.Equal(job, created.JobName);
+                Assert.True(SpinWait.SpinUntil(() => raised.ContainsKey(FarmEventType.TaskCreated), 10000));
+                Assert.Equal(job, raised[FarmEventType.TaskCreated]);
 
                 farm.StartNode("nodeA");
                 Assert.Contains("nodeA", farm.GetNodes());
@@ -64,6 +71,8 @@ namespace MivoVo.Tests
                 Assert.Equal("Active", farm.JobState(job));
                 farm.RemoveLatchedTask(second);
                 Assert.Equal("Completed", farm.JobState(job));
+                Assert.True(SpinWait.SpinUntil(() => raised.ContainsKey(FarmEventType.JobCompleted), 10000));
+                Assert.Equal(job, raised[FarmEventType.JobCompleted]);
                 Assert.Null(farm.GetNextAvailableTask("nodeA"));
 
                 farm.Log("nodeA", "all done");
