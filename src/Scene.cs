@@ -80,9 +80,7 @@ namespace MivoVo {
         public DisplayUnitType DisplayUnits
         {
             get { return m_DisplayUnits; }
-            // Changing the units releases the scene lock, so callers set DisplayUnits while
-            // holding Lock.
-            set { m_DisplayUnits = value; Unlock();  }
+            set { m_DisplayUnits = value; }
         }
 
         public string ImportFileName {
@@ -914,9 +912,12 @@ namespace MivoVo {
                             // example, w = 64 and a 256 by 192 source gives scale 0.5, so 128 by
                             // 96, clamped to 64 by 64.
                             float scale = (w < 128) ? w / 128.0f : 1.0f;
+                            Bitmap blank = bm;
                             bm = new System.Drawing.Bitmap(Math.Min(w, (int)(bmo.Width * scale)), Math.Min((int)(bmo.Height * scale), w));
+                            blank.Dispose();
                             using (Graphics g = Graphics.FromImage(bm)) {
                                 g.DrawImage(bmo, 0, 0, bm.Width, bm.Height);
+                                bmo.Dispose();
                                 break;
                             }
                         }

@@ -261,7 +261,7 @@ namespace MivoVo
                 try
                 {
                     r = Convert.ToBoolean(m.InnerText);
-                    return true;
+                    return r;
                 }
                 catch
                 {

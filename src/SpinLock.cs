@@ -52,14 +52,20 @@ namespace MivoVo
         /// </summary>
         public void Release()
         {
+            // The owner is cleared before the lock is freed, so a stale id cannot make a former
+            // owner think it still holds the lock that another thread has just taken.
             if(m_ThreadId==Thread.CurrentThread.ManagedThreadId)
+            {
+                m_ThreadId = 0;
                 m_Lock = 0;
+            }
         }
         /// <summary>
         /// Clears the lock whatever thread holds it.
         /// </summary>
         public void NuclearRelease()
         {
+            m_ThreadId = 0;
             m_Lock = 0;
         }
         /// <summary>

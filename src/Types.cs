@@ -74,7 +74,7 @@ namespace MivoVo
         Duplicate = -2,
         InvalidName = -3,
         InvalidBitmap = -4,
-        FailedToReleaseLock = -98,
+        FailedToReleaseLock = -97,
         FailedToAcquireLock = -98,
         Locked = -99
     }

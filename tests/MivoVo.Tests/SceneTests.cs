@@ -308,7 +308,7 @@ namespace MivoVo.Tests
         }
 
         [Fact]
-        public void TryLockObjectGivesUpOnALockHeldByAnotherThread()
+        public void LocksStayWithTheThreadThatHoldsThem()
         {
             Layer layer = new Layer(new Scene());
             Assert.True(layer.Lock());
@@ -318,6 +318,18 @@ namespace MivoVo.Tests
             Assert.True(other.Join(5000));
             Assert.Equal(0, result);
             layer.Unlock();
+
+            // reading a scene's display units leaves the scene lock with the caller that holds it
+            Scene scene = new Scene();
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(FullScene().WriteSceneToString());
+            Assert.True(scene.Lock());
+            Assert.Equal(1, scene.Read(doc.DocumentElement));
+            Thread taker = new Thread(() => scene.Lock()) { IsBackground = true };
+            taker.Start();
+            Assert.False(taker.Join(200));
+            scene.Unlock();
+            Assert.True(taker.Join(5000));
         }
 
         [Fact]
