@@ -124,6 +124,8 @@ namespace MivoVo
                 Graphics g = Graphics.FromImage(bmp);
                 SolidBrush sb = new SolidBrush(Color.FromArgb(255, 120, 120, 120));
                 g.FillRectangle(sb, 0, 0, w, w);
+                sb.Dispose();
+                g.Dispose();
                 return bmp;
             }
         }

@@ -170,9 +170,9 @@ namespace MivoVo
             else // OLD WAY!!!
             {
                 tn = n.SelectSingleNode("MapName");
-                // InnerText is read before the null test below, so a node with neither "Texture"
-                // nor "MapName" throws here.
-                string texture = tn.InnerText;
+                // A node with neither "Texture" nor "MapName" names no file, and its map is read
+                // with no texture.
+                string texture = tn != null ? tn.InnerText : "";
 
                 if (tn != null)
                 {
@@ -284,14 +284,14 @@ namespace MivoVo
         public int WriteInPlace(XmlWriter w)
         {
             base.Write(w);
-            w.WriteElementString("Texture", Texture.Name);
             if (Texture != null)
-                w.WriteStartElement("TextureMap");
             {
+                w.WriteElementString("Texture", Texture.Name);
+                w.WriteStartElement("TextureMap");
                 w.WriteAttributeString("Name", Texture.Name);
                 Texture.Write(w);
+                w.WriteEndElement(); // TextureMap
             }
-            w.WriteEndElement(); // TextureMap
             w.WriteElementString("Strength", XmlConvert.ToString(Strength));
             w.WriteElementString("TileWidth", XmlConvert.ToString(TileWidth));
             w.WriteElementString("TileHeight", XmlConvert.ToString(TileHeight));

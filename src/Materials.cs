@@ -45,11 +45,12 @@ namespace MivoVo
         }
 
         /// <summary>
-        /// Assigns the scene to this and its opacity.
+        /// Assigns the scene to this, its reflections and its opacity.
         /// </summary>
         /// <param name="s">Scene this belongs to.</param>
         public override void SetScene(Scene s)
         {
+            this.Reflections.SetScene(s);
             this.Opacity.SetScene(s);
             base.SetScene(s);
         }

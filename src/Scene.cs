@@ -211,12 +211,14 @@ namespace MivoVo {
 
         /// <summary>
         /// The key used is tm.Name, the file name that Create gives the map, so the lookup uses it too.
+        /// Returns null, and keeps nothing, when the image cannot be loaded.
         /// </summary>
         public TextureMap AddTextureMap( string FileName ) {
             TextureMap tm = GetTextureMap( Path.GetFileName(FileName) );
             if (tm == null) { // Texture::Create and Texture::Read( texNode)
                 tm = TextureMap.Create( this, FileName );
-                Textures.Add(tm.Name, tm);
+                if (tm != null)
+                    Textures.Add(tm.Name, tm);
             }
             return tm;
         }

@@ -46,7 +46,7 @@ namespace MivoVo
                     FullPath = filename,
                     LastWriteUTC = File.GetLastWriteTimeUtc(filename)
                 };
-                return map;
+                return map.Map != null ? map : null;
             }
             catch
             {
@@ -184,7 +184,7 @@ namespace MivoVo
                 FullPath = m.InnerText;
             }
             // An embedded image takes priority over loading from disk. LastWriteUTC is read only
-            // with an embedded image, and it falls back to the current local time if it cannot be
+            // with an embedded image, and it falls back to the current time if it cannot be
             // parsed.
             m = n.SelectSingleNode("Embed");
             if (m != null)
@@ -198,15 +198,17 @@ namespace MivoVo
                 }
                 catch
                 {
-                    m_LastWriteUTC = DateTime.Now;
+                    m_LastWriteUTC = DateTime.UtcNow;
                 }
             }
             else
             {
-                // With no embedded image, the map is loaded using Name as the file path.
+                // With no embedded image, the map is loaded from its full path.
                 try
                 {
-                    Map = InternalBitmap.Create(Name);
+                    Map = InternalBitmap.Create(FullPath);
+                    if (Map == null)
+                        return -4;
                 }
                 catch
                 {
@@ -237,11 +239,11 @@ namespace MivoVo
         {
             try
             {
-                Bitmap bm;
-                bm = new Bitmap(filename);
                 // bHasAlpha is true when the source pixel format carries either straight or
-                // premultiplied alpha.
-                return Create(bm, nMaxPixels, (bm.PixelFormat & System.Drawing.Imaging.PixelFormat.Alpha) != 0 || (bm.PixelFormat & System.Drawing.Imaging.PixelFormat.PAlpha) != 0);
+                // premultiplied alpha. The file's bitmap is disposed once its pixels are copied,
+                // so the file is not held open.
+                using (Bitmap bm = new Bitmap(filename))
+                    return Create(bm, nMaxPixels, (bm.PixelFormat & System.Drawing.Imaging.PixelFormat.Alpha) != 0 || (bm.PixelFormat & System.Drawing.Imaging.PixelFormat.PAlpha) != 0);
             }
             catch
             {

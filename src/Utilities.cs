@@ -447,6 +447,7 @@ namespace MivoVo
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             g.DrawImage(im, x, y, w, h);
+            g.Dispose();
 
             return ic;
         }
@@ -463,7 +464,9 @@ namespace MivoVo
                 // For w of 128 or more, the factor is 1, so each side is only capped at w and the
                 // aspect ratio is not kept.
                 float scaleFactor = w < 128 ? (float)w / 128f : 1.0f;
+                Bitmap blank = smallImage;
                 smallImage = new Bitmap(Math.Min(w, (int)((float)b.Width * scaleFactor)), Math.Min((int)((float)b.Height * scaleFactor), w));
+                blank.Dispose();
 
                 using (Graphics g = Graphics.FromImage(smallImage))
                 {

@@ -172,6 +172,16 @@ namespace MivoVo.Tests
                 }
                 Scene owner = new Scene();
                 Assert.Same(owner.AddTextureMap(file), owner.AddTextureMap(file));
+
+                // a map that names no texture is read without one; a missing file gives no texture
+                var bare = (StandardMaterial)Material.CreateFromString(xml.Replace("<MapName>" + file + "</MapName>", ""));
+                Assert.Null(bare.Color.MaterialMap.Texture);
+                string missing = file + ".gone.png";
+                Assert.Null(TextureMap.Create(owner, missing));
+                Assert.Null(owner.AddTextureMap(missing));
+                var doc = new System.Xml.XmlDocument();
+                doc.LoadXml("<TextureMap><Name>" + Path.GetFileName(missing) + "</Name><FullPath>" + missing + "</FullPath></TextureMap>");
+                Assert.Equal(-4, new TextureMap(owner, "gone").Read(doc.DocumentElement));
             }
             finally
             {
