@@ -221,6 +221,9 @@ namespace MivoVo {
                 T.Wiggle(crookedness, rand, flatWiggle);
                 T.modifyStartRadius = joints[i].r;
                 T.modifyEndRadius = joints[i + 1].r;
+                // Each segment starts where the previous one ended, one radius step thinner.
+                T.startRadius = _tmpT.endRadius;
+                T.endRadius = Math.Max(0, T.startRadius - radinc);
                 // Turtle is added by value, so the later Move and axis reset don't change the copy
                 // in the list.
                 _TRet.Add(T);       // copies
@@ -229,8 +232,6 @@ namespace MivoVo {
                 T._X = v[0];      // Rebase _X, _Y, _Z so the wiggle doesn't persist
                 T._Y = v[1];
                 T._Z = v[2];
-                T.startRadius = _tmpT.endRadius;
-                T.endRadius = Math.Max(0, T.startRadius - radinc);
                 _tmpT = T;
             }
             return _TRet;

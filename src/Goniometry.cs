@@ -392,7 +392,7 @@ namespace MivoVo
 		}
 
 		/// <summary>
-		/// Expects a Goniometry root element; returns null if the XML cannot be parsed.
+		/// Expects a Goniometry root element; returns null if the XML or its content cannot be parsed.
 		/// </summary>
 		public static Goniometry CreateFromString(string s, Scene sc)
 		{
@@ -402,7 +402,8 @@ namespace MivoVo
 				d.LoadXml(s);
 				XmlNode r = d.SelectSingleNode("Goniometry");
 				Goniometry n = new Goniometry(sc);
-				n.Read(r);
+				if (n.Read(r) == 0)
+					return null;
 				return n;
 			}
 			catch {}

@@ -233,7 +233,8 @@ namespace MivoVo
                 {
                     row = iInvY ? h - y - 1 : y;
                     // Load seperated RGB[3] data
-                    ReadScanline(ref iData, w, scanline);
+                    if (ReadScanline(ref iData, w, scanline) < 0)
+                        return null;
                     for(int x=0, iLine = 0; x < w; x++, iLine += 4)
                     {
                         if (scanline[iLine + 3] == 0)

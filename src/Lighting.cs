@@ -332,7 +332,7 @@ namespace MivoVo
 			set
 			{
 				_RemoveFireflies = value;
-				
+				SetDirty(WhatBits.Lighting, true);
 			}
 		}
 

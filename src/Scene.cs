@@ -526,8 +526,7 @@ namespace MivoVo {
                     if (n.Attributes.Count > 0) {
                         try {
                             Goniometry gon = new Goniometry(this);
-                            gon.Read(n);
-                            if (!Goniometries.ContainsKey(gon.Name))
+                            if (gon.Read(n) != 0 && !Goniometries.ContainsKey(gon.Name))
                                 Goniometries.Add(gon.Name, new WeakReference(gon));
                         }
                         catch {
