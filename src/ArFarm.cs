@@ -79,7 +79,14 @@ namespace MivoVo
             if (!VerifyFarm())
                 return false;
 
-            if (FileWatcher == null) FileWatcher = new FileSystemWatcher();
+            if (FileWatcher == null)
+            {
+                // Handlers are added once, with the watcher, so calling EnableEvents again raises
+                // FarmEvent only once for each file change.
+                FileWatcher = new FileSystemWatcher();
+                FileWatcher.Created += new FileSystemEventHandler(filewatcher_Changed);
+                FileWatcher.Deleted += new FileSystemEventHandler(filewatcher_Changed);
+            }
 
             FileWatcher.Path = FarmFolder;
             // Setting SynchronizingObject marshals the watcher callbacks onto the control's
@@ -87,11 +94,6 @@ namespace MivoVo
             FileWatcher.SynchronizingObject = control;
             FileWatcher.IncludeSubdirectories = true;
             FileWatcher.EnableRaisingEvents = true;
-
-            // Handlers are added on every call, so calling EnableEvents twice raises FarmEvent
-            // twice for each file change.
-            FileWatcher.Created += new FileSystemEventHandler(filewatcher_Changed);
-            FileWatcher.Deleted += new FileSystemEventHandler(filewatcher_Changed);
             return true;
         }
 
@@ -788,6 +790,7 @@ namespace MivoVo
             //  by ArNode and internal methods to perform render operations; if it returns
             //  a null LatchTask structure, then the first parameter passed is not valid.
             //
+            FileStream fs = null;
             try
             {
                 string tname = JobFolder(job) + System.IO.Path.DirectorySeparatorChar + task + ".ArTask";
@@ -796,8 +799,6 @@ namespace MivoVo
                 // claimed.
                 if (new System.IO.FileInfo(tname).Length == 0)
                     return null;  // It has no configuration record, skip it.
-
-                FileStream fs;
 
                 // An exclusive open on the .ArTask file is the claim itself: a second node's open
                 // fails while this stream lives, so it moves to the next task. The stream stays
@@ -822,6 +823,8 @@ namespace MivoVo
             }
             catch
             {
+                // A claim that could not be completed is given up, so the task stays free.
+                fs?.Dispose();
                 Log(node, "Error Latching Task " + job + ":" + task);
                 return null;
             }

@@ -50,7 +50,8 @@ namespace MivoVo
         public bool Verbose { get; set; }
 
         /// <summary>
-        /// Returns null if any step throws, so callers must check the result. Also replaces the
+        /// Returns null if any step throws or the helper cannot be started, so callers must check
+        /// the result. Also replaces the
         /// static theClient, which the exit handler uses.
         /// </summary>
         public static IPCClient Create(IntPtr ownerWindow, string processFileName, string appID, bool verbose, bool bNoFinalRenderingButton)
@@ -110,12 +111,15 @@ namespace MivoVo
 
                 // The helper must be running before the worker threads start pulling from and
                 // pushing to the pipe.
-                client.StartExternalProcess();
+                if (!client.StartExternalProcess())
+                    return null;
 
-                client.RequestProcessor = new Thread(SendQueuedRequests);
+                // Background threads, so that a listener still waiting on the pipe does not keep
+                // the application alive after Close.
+                client.RequestProcessor = new Thread(SendQueuedRequests) { IsBackground = true };
                 client.RequestProcessor.Start(client);
 
-                client.MsgProcessor = new Thread(ListenForMessages);
+                client.MsgProcessor = new Thread(ListenForMessages) { IsBackground = true };
                 client.MsgProcessor.Start(client);
 
                 return client;
@@ -463,18 +467,18 @@ namespace MivoVo
         private bool bKillRequest { get; set; }
 
         /// <summary>
-        /// The flag is set after the request is queued, so it stays correct only if the helper
-        /// takes longer to exit than this method takes to return.
+        /// The flag is set before the request is queued, so the exit handler sees it however soon
+        /// the helper exits.
         /// </summary>
         public void StopExternalProcess()
         {
+            // the exit handler checks to see if the process was asked to quit. If not, it restarts the process without intervention;
+            // thereby ensuring that if the process crashes, it is very quickly replaced. 
+            bKillRequest = true;
             // ask the external process to terminate. Note that this may cause the external process to 
             // generate a message, and send it. Handlers of the message should check to see if the process
             // has exited; or they risk sending back another quit message.
             QueueRequest(new ArIPCRequest() { Action = "Kill" });
-            // the exit handler checks to see if the process was asked to quit. If not, it restarts the process without intervention;
-            // thereby ensuring that if the process crashes, it is very quickly replaced. 
-            bKillRequest = true;
         }
 
         public bool StartExternalProcess()
@@ -621,6 +625,10 @@ namespace MivoVo
                 return;
             try
             {
+                // The queued Disconnect ends the request sender and the helper's request listener;
+                // no replies are handled after Close.
+                QueueRequest(new ArIPCRequest() { Action = "Disconnect" });
+                MsgQueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 ArIPCRequest rp = new ArIPCRequest() { Action = "Disconnect" };
                 // Passing the process lets the pipe stop waiting if the helper has already exited.
                 SendMsgToServerWait(ref rp, externalProcess);
@@ -871,7 +879,7 @@ namespace MivoVo
                 if (bVerbose)
                     args += " /V";
                 if(outputFile!=null)
-                    args += (" /O\" " + outputFile + "\"");
+                    args += (" /O\"" + outputFile + "\"");
                 // Launches ArMinimalW.exe from beside this assembly. /D, /V and /O are added
                 // according to the arguments.
                 p = Process.Start(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "ArMinimalW.exe", args);

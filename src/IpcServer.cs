@@ -49,13 +49,13 @@ namespace MivoVo
 
         /// <summary>
         /// Every request, Disconnect included, is passed to the caller's queue. After Disconnect,
-        /// Quit is set so the sender can stop.
+        /// or when the pipe fails, Quit is set so the sender can stop.
         /// </summary>
         public static void ListenForRequests(object data)
         {
+            IPCServer server = data as IPCServer;
             try
             {
-                IPCServer server = data as IPCServer;
                 ArIPCRequest request;
                 do
                 {
@@ -63,12 +63,12 @@ namespace MivoVo
                     server.InputQueue.Enqueue(request);
                 }
                 while (request.Action != "Disconnect");
-                server.Quit = true;
             }
             catch
             {
                 // do nothing
             }
+            server.Quit = true;
         }
 
         private static void SendQueuedMessages(object data)

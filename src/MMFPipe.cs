@@ -57,15 +57,15 @@ namespace MivoVo
 			InputWaiting = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioInputEvent_" + ID);
 			InputProcessed = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioInputProcessed_" + ID);
 			InputProcessed.Set();
-			InputFormatter = new BinaryFormatter();
+			InputFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 			OutputWaiting = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioOutputEvent_" + ID);
 			OutputProcessed = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioOutputProcessed_" + ID);
 			OutputProcessed.Set();
-			OutputFormatter = new BinaryFormatter();
+			OutputFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 			DuplexIn = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioDuplexInEvent_" + ID);
 			DuplexOut = new EventWaitHandle(false, EventResetMode.AutoReset, "ArStudioDuplexOutProcessed_" + ID);
 			DuplexOut.Set();
-			DuplexFormatter = new BinaryFormatter();
+			DuplexFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 
 			return (true);
 		}
@@ -88,13 +88,13 @@ namespace MivoVo
 			DuplexLock = Mutex.OpenExisting("ArStudioDuplexLock_" + ID);
 			InputWaiting = EventWaitHandle.OpenExisting("ArStudioInputEvent_" + ID);
 			InputProcessed = EventWaitHandle.OpenExisting("ArStudioInputProcessed_" + ID);
-			InputFormatter = new BinaryFormatter();
+			InputFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 			OutputWaiting = EventWaitHandle.OpenExisting("ArStudioOutputEvent_" + ID);
 			OutputProcessed = EventWaitHandle.OpenExisting("ArStudioOutputProcessed_" + ID);
-			OutputFormatter = new BinaryFormatter();
+			OutputFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 			DuplexIn = EventWaitHandle.OpenExisting("ArStudioDuplexInEvent_" + ID);
 			DuplexOut = EventWaitHandle.OpenExisting("ArStudioDuplexOutProcessed_" + ID);
-			DuplexFormatter = new BinaryFormatter();
+			DuplexFormatter = new BinaryFormatter() { Binder = new RequestBinder() };
 
 			return (true);
 		}
@@ -179,9 +179,21 @@ namespace MivoVo
 		{
 			Empty.WaitOne();
 			Lock.WaitOne();
-			Formatter.Serialize(Stream, rp);
-			Stream.Seek(0, System.IO.SeekOrigin.Begin);
-			Lock.ReleaseMutex();
+			try
+			{
+				Formatter.Serialize(Stream, rp);
+			}
+			catch
+			{
+				// Nothing was sent, so the channel stays free for the next message.
+				Empty.Set();
+				throw;
+			}
+			finally
+			{
+				Stream.Seek(0, System.IO.SeekOrigin.Begin);
+				Lock.ReleaseMutex();
+			}
 			Full.Set();
 
 		}
@@ -225,16 +237,28 @@ namespace MivoVo
 			{
 				Empty.WaitOne();
 				Lock.WaitOne();
-				Formatter.Serialize(Stream, rp);
-				Stream.Seek(0, System.IO.SeekOrigin.Begin);
-				Lock.ReleaseMutex();
+				try
+				{
+					Formatter.Serialize(Stream, rp);
+				}
+				catch
+				{
+					// Nothing was sent, so the channel stays free for the next message.
+					Empty.Set();
+					throw;
+				}
+				finally
+				{
+					Stream.Seek(0, System.IO.SeekOrigin.Begin);
+					Lock.ReleaseMutex();
+				}
 				Full.Set();
 
 				rp.Data = null;
 				while (Empty.WaitOne(1000) == false)
 				{
 					if (externalProcess != null && externalProcess.HasExited == true)
-						return;
+						throw new System.IO.IOException("The helper exited before it answered.");
 				}
 				Lock.WaitOne();
 				rp = (ArIPCRequest)Formatter.Deserialize(Stream);
@@ -242,8 +266,21 @@ namespace MivoVo
 				Lock.ReleaseMutex();
 				Empty.Set();
 			}
-			catch { rp.Data = null; }
+			catch { rp.Data = null; throw; }
 		}
 		#endregion
+	}
+
+	/// <summary>
+	/// Lets the pipe's formatters build requests and nothing else from the shared memory.
+	/// </summary>
+	sealed class RequestBinder : System.Runtime.Serialization.SerializationBinder
+	{
+		public override System.Type BindToType(string assemblyName, string typeName)
+		{
+			if (typeName != typeof(ArIPCRequest).FullName)
+				throw new System.Runtime.Serialization.SerializationException(typeName);
+			return typeof(ArIPCRequest);
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using MivoVo;
 using Xunit;
@@ -69,6 +70,11 @@ namespace MivoVo.Tests
                 client.Close();
                 Assert.True(helper.Join(5000));
                 Assert.True(client.externalProcess.WaitForExit(5000));
+                // the sender stops after the queued Disconnect, and the listener still waiting on
+                // the pipe does not keep the application alive
+                Func<string, Thread> worker = name => (Thread)typeof(IPCClient).GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+                Assert.True(worker("RequestProcessor").Join(5000));
+                Assert.True(worker("MsgProcessor").IsBackground);
             }
             finally
             {
