@@ -235,24 +235,7 @@ namespace MivoVo
 		{
 			try
 			{
-				Empty.WaitOne();
-				Lock.WaitOne();
-				try
-				{
-					Formatter.Serialize(Stream, rp);
-				}
-				catch
-				{
-					// Nothing was sent, so the channel stays free for the next message.
-					Empty.Set();
-					throw;
-				}
-				finally
-				{
-					Stream.Seek(0, System.IO.SeekOrigin.Begin);
-					Lock.ReleaseMutex();
-				}
-				Full.Set();
+				SendMsg(rp, Stream, Formatter, Lock, Empty, Full);
 
 				rp.Data = null;
 				while (Empty.WaitOne(1000) == false)
