@@ -51,8 +51,7 @@ namespace MivoVo
 
         /// <summary>
         /// Returns null if any step throws or the helper cannot be started, so callers must check
-        /// the result. Also replaces the
-        /// static theClient, which the exit handler uses.
+        /// the result. Also replaces the static theClient, which the exit handler uses.
         /// </summary>
         public static IPCClient Create(IntPtr ownerWindow, string processFileName, string appID, bool verbose, bool bNoFinalRenderingButton)
         {
@@ -628,10 +627,10 @@ namespace MivoVo
                 // The queued Disconnect ends the request sender and the helper's request listener;
                 // no replies are handled after Close.
                 QueueRequest(new ArIPCRequest() { Action = "Disconnect" });
-                MsgQueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 ArIPCRequest rp = new ArIPCRequest() { Action = "Disconnect" };
                 // Passing the process lets the pipe stop waiting if the helper has already exited.
                 SendMsgToServerWait(ref rp, externalProcess);
+                MsgQueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 if (externalProcess != null && !externalProcess.HasExited)
                 {
                     try
