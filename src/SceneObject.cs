@@ -1,184 +1,274 @@
-using System.IO.Compression;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Threading;
+using System;
 using System.Xml;
 
 namespace MivoVo
 {
-	public class Layer : SceneObject
-	{
-		#region Members
-		string m_Name;
-		string m_Material;
-		bool m_Visible;
-		public int m_Internal;
-		#endregion
-
-
-		#region Constructors
-		public Layer(Scene s)
-			: base(s)
-		{
-			m_Visible = true;
-		}
-		#endregion
-
-		#region SceneObject
-		public override void SetDirty(WhatBits b = WhatBits.Layers, bool ChangedOnly = false)
-		{
-			base.SetDirty(b, ChangedOnly);
-		}
-		#endregion
-
-		#region Properties
-
-		public string Name
-		{
-			get
-			{
-				return m_Name;
-			}
-			set
-			{
-				Lock(0, 1);
-				SetDirty(WhatBits.Layers);
-				m_Name = value;
-				Unlock();
-			}
-		}
-
-		public string Material
-		{
-			get
-			{
-				return m_Material;
-			}
-			set
-			{
-				Lock(0, 1);
-
-				Material oldm = null;
-				Material newm = null;
-
-				if (Material != null)
-					m_Scene.Materials.TryGetValue(m_Material, out oldm);
-
-				if (value != null)
-					m_Scene.Materials.TryGetValue(value, out newm);
-
-				// Check to see if we changed materials from a non-displaced or non-illuminant to a displaced or illuminant, if so we need to rebox.
-				if ((oldm != null && oldm.IsDisplaced()) ||
-					(newm != null && newm.IsDisplaced()) ||
-					(oldm != null && oldm.HasIlluminant()) ||
-					(newm != null && newm.HasIlluminant()))
-					SetDirty(WhatBits.Triangles | WhatBits.Shapes | WhatBits.Rebox);
-				else
-					SetDirty(WhatBits.Layers);
-
-				m_Material = value;
-
-				Unlock();
-			}
-		}
-
-		public bool Visible
-		{
-			get
-			{
-				return m_Visible;
-			}
-			set
-			{
-				Lock(0, 1);
-				SetDirty(WhatBits.Triangles | WhatBits.Shapes | WhatBits.Rebox); // SetDirty for rebox
-				m_Visible = value;
-				Unlock();
-			}
-		}
-
-		#endregion
-
-		#region Read, Write
-
-		public override int Write(XmlWriter w)
-		{
-			base.Write(w);
-			w.WriteElementString("M", this.Material);
-			w.WriteElementString("Name", Name);
-			w.WriteElementString("Visible", XmlConvert.ToString(Visible));
-			return (1);
-		}
-
-		public override int Read(XmlNode n)
-		{
-			base.Read(n);
-			SceneObject.ReadElement(n, "M", ref m_Material);
-			SceneObject.ReadElement(n, "Name", ref m_Name);
-			SceneObject.ReadElement(n, "Visible", ref m_Visible);
-			return (1);
-		}
-
-		#endregion
-	}
-
-	public class LegacyPlantOrder
-	{
-		public float m_a1, m_a2, m_r1, m_r2, m_e1, m_e2, m_b, m_h, m_p1, m_d0, m_d1, m_d2, m_ka1, m_c, m_ar, m_dr, m_p, m_ks, m_ks1, m_e0;
-		public int m_nBranches, m_nSubSegs, m_nP, m_Flags;
-		public int Read(XmlNode r)
-		{
-			SceneObject.ReadElement(r, "m_a1", ref m_a1);
-			SceneObject.ReadElement(r, "m_a2", ref m_a2);
-			SceneObject.ReadElement(r, "m_r1", ref m_r1);
-			SceneObject.ReadElement(r, "m_r2", ref m_r2);
-			SceneObject.ReadElement(r, "m_e1", ref m_e1);
-			SceneObject.ReadElement(r, "m_b", ref m_b);
-			SceneObject.ReadElement(r, "m_h", ref m_h);
-			SceneObject.ReadElement(r, "m_p1", ref m_p1);
-			SceneObject.ReadElement(r, "m_d0", ref m_d0);
-			SceneObject.ReadElement(r, "m_d1", ref m_d1);
-			SceneObject.ReadElement(r, "m_d2", ref m_d2);
-			SceneObject.ReadElement(r, "m_ka1", ref m_ka1);
-			SceneObject.ReadElement(r, "m_c", ref m_c);
-			SceneObject.ReadElement(r, "m_ar", ref m_ar);
-			SceneObject.ReadElement(r, "m_dr", ref m_dr);
-			SceneObject.ReadElement(r, "m_p", ref m_p);
-			SceneObject.ReadElement(r, "m_ks", ref m_ks);
-			SceneObject.ReadElement(r, "m_ks1", ref m_ks1);
-			SceneObject.ReadElement(r, "m_e0", ref m_e0);
-			SceneObject.ReadElement(r, "m_nBranches", ref m_nBranches);
-			SceneObject.ReadElement(r, "m_nSubSegs", ref m_nSubSegs);
-			SceneObject.ReadElement(r, "m_nP", ref m_nP);
-			SceneObject.ReadElement(r, "m_Flags", ref m_Flags);
-			return (1);
-		}
-		public int Write(XmlWriter w)
-		{
-			w.WriteElementString("m_a1", XmlConvert.ToString(m_a1));
-			w.WriteElementString("m_a2", XmlConvert.ToString(m_a2));
-			w.WriteElementString("m_r1", XmlConvert.ToString(m_r1));
-			w.WriteElementString("m_r2", XmlConvert.ToString(m_r2));
-			w.WriteElementString("m_e1", XmlConvert.ToString(m_e1));
-			w.WriteElementString("m_b", XmlConvert.ToString(m_b));
-			w.WriteElementString("m_h", XmlConvert.ToString(m_h));
-			w.WriteElementString("m_p1", XmlConvert.ToString(m_p1));
-			w.WriteElementString("m_d0", XmlConvert.ToString(m_d0));
-			w.WriteElementString("m_d1", XmlConvert.ToString(m_d1));
-			w.WriteElementString("m_d2", XmlConvert.ToString(m_d2));
-			w.WriteElementString("m_ka1", XmlConvert.ToString(m_ka1));
-			w.WriteElementString("m_c", XmlConvert.ToString(m_c));
-			w.WriteElementString("m_ar", XmlConvert.ToString(m_ar));
-			w.WriteElementString("m_dr", XmlConvert.ToString(m_dr));
-			w.WriteElementString("m_p", XmlConvert.ToString(m_p));
-			w.WriteElementString("m_ks", XmlConvert.ToString(m_ks));
-			w.WriteElementString("m_ks1", XmlConvert.ToString(m_ks1));
-			w.WriteElementString("m_e0", XmlConvert.ToString(m_e0));
-			w.WriteElementString("m_nBranches", XmlConvert.ToString(m_nBranches));
-			w.WriteElementString("m_nSubSegs", XmlConvert.ToString(m_nSubSegs));
-			w.WriteElementString("m_nP", XmlConvert.ToString(m_nP));
-			w.WriteElementString("m_Flags", XmlConvert.ToString(m_Flags));
-			return (1);
-		}
-	}
+    /// <summary>
+    /// base class for stuff that will be in a scene, geometry, lights, etc.
+    /// </summary>
+    public class SceneObject
+    {
+        /// <summary>
+        /// Per-object lock used by the property setters in derived classes.
+        /// </summary>
+        SpinLock m_SpinLock;
+        WeakReference SceneRef;
+        /// <summary>
+        /// Weak link to an owning object. SetDirty also sets Changed on the owner while the owner
+        /// is still alive.
+        /// </summary>
+        public WeakReference m_Owner;
+        string m_Source;
+        string m_userID;
+        bool m_Changed;
+        public SceneObject(Scene s)
+        {
+            m_Scene = s;
+            m_SpinLock = new SpinLock(0);
+        }
+        /// <summary>
+        /// Weakly held, so an object never keeps its scene alive. It reads null after the scene is
+        /// collected.
+        /// </summary>
+        public Scene m_Scene
+        {
+            get { return SceneRef == null ? null : SceneRef.Target as Scene; }
+            set { SceneRef = new WeakReference(value); }
+        }
+        internal int IsReferenced { get; set; } //bitfield to indicate which systems refer to this object (only set for objects that are materials)
+        /// <summary>
+        /// Where this object came from.  
+        /// </summary>
+        public string Source
+        {
+            get
+            {
+                return m_Source;
+            }
+            set
+            {
+                m_Source = value;
+            }
+        }
+        public string userID
+        {
+            get { return m_userID; }
+            set { m_userID = value; }
+        }
+        public virtual bool Changed
+        {
+            get { return m_Changed; }
+            set { m_Changed = value; }
+        }
+        public virtual void Update(SceneObject newObject)
+        {
+        }
+        public virtual void Add()
+        {
+        }
+        /// <summary>
+        /// Writes the base elements into the caller's current element. Source and userID are
+        /// skipped when null. Changed is written only when it is set and the scene records changes,
+        /// so m_Scene must be non-null at that point.
+        /// </summary>
+        public virtual int Write(XmlWriter w)
+        {
+            if (Source != null) w.WriteElementString("Source", Source);
+            if (userID != null) w.WriteElementString("userID", userID);
+            if (Changed && m_Scene.RecordSceneObjectChanges) w.WriteElementString("Changed", XmlConvert.ToString(Changed));
+            return 1;
+        }
+        /// <summary>
+        /// A missing or unparsable element leaves the current field value as it is.
+        /// </summary>
+        public virtual int Read(XmlNode r)
+        {
+            ReadElement(r, "Source", ref m_Source);
+            ReadElement(r, "userID", ref m_userID);
+            ReadElement(r, "Changed", ref m_Changed);
+            return 1;
+        }
+        /// <summary>
+        /// ChangedOnly updates IsChanged but leaves IsDirty alone. Changed is raised only while the
+        /// scene records changes and is not being built, so loading a scene does not flag every
+        /// object.
+        /// </summary>
+        public virtual void SetDirty(WhatBits b, bool ChangedOnly = false)
+        {
+            if (m_Scene != null)
+            {
+                if (!ChangedOnly) m_Scene.IsDirty |= b;
+                m_Scene.IsChanged |= b;
+                if (m_Scene.RecordSceneObjectChanges && !m_Scene.CreatingScene)
+                {
+                    Changed = true;
+                    if (m_Owner != null && m_Owner.IsAlive)
+                    {
+                        (m_Owner.Target as SceneObject).Changed = true;
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// just sets the new scene. used for copying a scene.
+        /// </summary>
+        public virtual void SetScene(Scene s)
+        {
+            m_Scene = s;
+        }
+        /// <summary>
+        /// nAttempts 0 means wait until the lock is taken. A positive value lets Acquire give up
+        /// and return false.
+        /// </summary>
+        public bool Lock(int nAttempts = 0, int msSleep = 1)
+        {
+            return m_SpinLock.Acquire(100, msSleep, nAttempts);
+        }
+        public void Unlock()
+        {
+            m_SpinLock.Release();
+        }
+        public int TryLockObject(int nAttempts=10, int msSleep = 1)
+        {
+            if (!Lock(nAttempts, msSleep))
+                return 0;
+              return 1;
+        }
+        public int UnlockObject()
+        {
+            Unlock();
+            return 1;
+        }
+        /// <summary>
+        /// utility read from string.
+        /// </summary>
+        static public bool ReadElement(XmlNode n, string s, ref float r)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            try
+            {
+                r = XmlConvert.ToSingle(m.InnerText);
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref int r)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            try
+            {
+                r = XmlConvert.ToInt32(m.InnerText);
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref uint r)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            try
+            {
+                r = XmlConvert.ToUInt32(m.InnerText);
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref bool r)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            try
+            {
+                // XmlConvert.ToBoolean accepts only lowercase "true"/"false" or "1"/"0", hence the
+                // lowering. Convert.ToBoolean is the fallback for other spellings.
+                r = XmlConvert.ToBoolean(m.InnerText.ToLowerInvariant());
+            }
+            catch
+            {
+                try
+                {
+                    r = Convert.ToBoolean(m.InnerText);
+                }
+                catch
+                {
+                    return false;
+                }
+                return true;
+            }
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref string r)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            r = m.InnerText;
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref Vec3 _C)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            _C = Utils.ReadVec3(m.InnerText);
+            return true;
+        }
+        static public bool ReadElement(XmlNode n, string s, ref Vec2 _C)
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            _C = Utils.ReadVec2(m.InnerText);
+            return true;
+        }
+        /// <summary>
+        /// Enum names are matched case-sensitively here.
+        /// </summary>
+        static public bool ReadElement<TEnum>(XmlNode n, string s, ref TEnum t) where TEnum : struct
+        {
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            TEnum ret = new TEnum();
+            if (Enum.TryParse(m.InnerText, false, out ret))
+            {
+                t = ret;
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Returns the parsed value, or false when the element is missing or cannot be parsed.
+        /// </summary>
+        static public bool ReadBooleanElement(XmlNode n, string s)
+        {
+            bool r=false;
+            XmlNode m = n.SelectSingleNode(s);
+            if (m == null) return false;
+            try
+            {
+                r = XmlConvert.ToBoolean(m.InnerText.ToLowerInvariant());
+            }
+            catch
+            {
+                try
+                {
+                    r = Convert.ToBoolean(m.InnerText);
+                    return r;
+                }
+                catch
+                {
+                    return r;
+                }
+            }
+            return r;
+        }
+    }
 }
