@@ -365,7 +365,7 @@ namespace MivoVo
             ret.Read(m, n);
             return ret;
         }
-        public override void SetDirty(WhatBits b = WhatBits.Both, bool ChangedOnly = false)
+        public override void SetDirty(WhatBits b = WhatBits.Geometry | WhatBits.Materials, bool ChangedOnly = false)
         {
             base.SetDirty(b, ChangedOnly);
         }

@@ -136,7 +136,7 @@ namespace MivoVo
 				if (TryLockObject() > 0)
 				{
 					m_LightSource = value;
-					SetDirty(WhatBits.Geometry|WhatBits.Light);
+					SetDirty(WhatBits.Geometry|WhatBits.Lights);
 					UnlockObject();
 				}
 			}

@@ -247,7 +247,7 @@ namespace MivoVo
 		/// <summary>
 		/// Plant changes mark both the geometry and the plant bits by default.
 		/// </summary>
-		public override void SetDirty(WhatBits b = WhatBits.Geometry | WhatBits.Plant, bool ChangedOnly = false)
+		public override void SetDirty(WhatBits b = WhatBits.Geometry | WhatBits.Plants, bool ChangedOnly = false)
 		{
 			base.SetDirty(b, ChangedOnly);
 		}

@@ -11,11 +11,6 @@ using System.Drawing.Imaging;
 
 namespace MivoVo {
     public class Scene {
-        public const WhatBits Geometry = WhatBits.Geometry;
-        public const WhatBits Add = WhatBits.ObjectsChanged;
-        public const WhatBits Lines = WhatBits.Lights;
-        public const WhatBits Apparent = WhatBits.Materials;
-
         public Scene() {
             // maintain V1 default ordering for easy detection of parsing errors
             Materials = new SceneDictionary<string, Material>(this, WhatBits.Materials);

@@ -247,7 +247,7 @@ namespace MivoVo
 		/// The defaults mean that any setter without explicit bits causes a geometry rebuild and a
 		/// re-add.
 		/// </summary>
-		public override void SetDirty (WhatBits b = Scene.Geometry | Scene.Add, bool ChangedOnly = false)
+		public override void SetDirty (WhatBits b = WhatBits.Geometry | WhatBits.ObjectsChanged, bool ChangedOnly = false)
 		{
 			base.SetDirty (b, ChangedOnly);
 		}
@@ -275,7 +275,7 @@ namespace MivoVo
 			get { return m_Name; }
 			// Name changes only when the lock is obtained. If the lock is not obtained, the
 			// assignment is silently dropped.
-			set { if (TryLockObject(10, 1) > 0) {m_Name = value; SetDirty (Scene.Geometry); UnlockObject ();} }
+			set { if (TryLockObject(10, 1) > 0) {m_Name = value; SetDirty (WhatBits.Geometry); UnlockObject ();} }
 		}
 		public string Layer {
 			get { return m_Layer; }
@@ -415,7 +415,7 @@ namespace MivoVo
 			Goniometry = lt.Goniometry;
 			GetPowerFromGoniometry = lt.GetPowerFromGoniometry;
 		}
-		public override void SetDirty (WhatBits b = Scene.Lines | Scene.Add, bool ChangedOnly = false)
+		public override void SetDirty (WhatBits b = WhatBits.Lights | WhatBits.ObjectsChanged, bool ChangedOnly = false)
 		{
 			base.SetDirty (b, ChangedOnly);
 		}
@@ -678,13 +678,13 @@ namespace MivoVo
 			PowerUnits = LightPowerUnits.CandelasPerMeterSquared;
 			// Power is set after the units so that both setters mark the light dirty in the same
 			// state.
-			Power = (float)8000;
+			Power = 8000;
 		}
 		/// <summary>
-		/// In addition to the base light bits, this also dirties Scene.Apparent, because the
+		/// In addition to the base light bits, this also dirties WhatBits.Materials, because the
 		/// material's look depends on the light.
 		/// </summary>
-		public override void SetDirty (WhatBits b = Scene.Lines | Scene.Add | Scene.Apparent, bool ChangedOnly = false)
+		public override void SetDirty (WhatBits b = WhatBits.Lights | WhatBits.ObjectsChanged | WhatBits.Materials, bool ChangedOnly = false)
 		{
 			base.SetDirty (b, ChangedOnly);
 		}
@@ -696,9 +696,9 @@ namespace MivoVo
 		}
 		public override void SetDirty (WhatBits b, bool ChangedOnly = false)
 		{
-			// Any colour or texture change also dirties the owning light's lines, whichever bits
-			// the caller passed.
-			b |= Scene.Lines | Scene.Add;
+			// Any colour or texture change also dirties the lights, whichever bits the caller
+			// passed.
+			b |= WhatBits.Lights | WhatBits.ObjectsChanged;
 			base.SetDirty (b, ChangedOnly);
 		}
 		public override int Read (XmlNode n)

@@ -112,9 +112,6 @@ namespace MivoVo
         Triangles = 0x00800000,
         Shapes = 0x01000000,
         Rebox = 0x02000000,
-        Plant = Plants,
-        Light = Lights,
-        Both = Geometry | Materials,
         All = 0x7FFFFFFF,
     }
 
