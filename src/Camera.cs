@@ -18,12 +18,12 @@ namespace MivoVo
         public Camera(Scene scene) : base(scene)
         {
             // Set defaults
-            Fov = (float)(0.9);
-            vFov = (float)(0.5);
-			DOFStrength = (float)(0.25);
+            Fov = 0.9f;
+            vFov = 0.5f;
+			DOFStrength = 0.25f;
 			DOFFocalDistance = 1;
-            Eye = (new Vec3((float)(1.0), (float)(1.0), (float)(0)));
-            Up = (new Vec3((float)(0), (float)(0), (float)(1)));
+            Eye = new Vec3(1.0f, 1.0f, 0);
+            Up = new Vec3(0, 0, 1);
         }
 
         public Vec3 Eye																		// Eye point

@@ -21,7 +21,7 @@ namespace MivoVo
         private string m_OutputFolder;
         private bool m_AppendDateTime;
         private string m_OutputName;
-        private OutputType _OutputFormat;
+        private OutputType m_OutputFormat;
 
         private bool m_OpenImageEditor;
 
@@ -168,10 +168,10 @@ namespace MivoVo
 
         public OutputType OutputFormat
         {
-            get { return _OutputFormat; }
+            get { return m_OutputFormat; }
             // This setter takes no lock and does not call SetDirty, so a format change alone does
             // not mark the scene dirty.
-            set { _OutputFormat = value; }
+            set { m_OutputFormat = value; }
         }
 
         public bool OpenImageEditor
@@ -326,7 +326,7 @@ namespace MivoVo
             ReadElement(n, "AutosaveOn", ref m_AutosaveOn);
 
             ReadElement(n, "OutputFolder", ref m_OutputFolder);
-            ReadElement<OutputType>(n, "OutputFormat", ref _OutputFormat);
+            ReadElement<OutputType>(n, "OutputFormat", ref m_OutputFormat);
 
             ReadElement(n, "AppendDateTime", ref m_AppendDateTime);
             ReadElement(n, "OutputName", ref m_OutputName);

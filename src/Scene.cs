@@ -483,18 +483,18 @@ namespace MivoVo {
             if (( m_ReadBits & WhatBits.Scene ) != 0 ) {
                 SceneObject.ReadElement(r, "CustomSeason", ref m_CustomSeason);
                 SceneObject.ReadElement(r, "Season", ref m_Season);
-                XmlNode thumb = r.SelectSingleNode("Thumbnail");
-                if (thumb != null) 
-                    Thumbnail = Utils.BitmapIn(thumb.InnerText);
-                thumb = r.SelectSingleNode("DisplayUnits");
-                if (thumb != null) {
-                    DisplayUnitType duo;
-                    Enum.TryParse<DisplayUnitType>(thumb.InnerText, true, out duo);
-                    DisplayUnits = duo;
+                XmlNode node = r.SelectSingleNode("Thumbnail");
+                if (node != null) 
+                    Thumbnail = Utils.BitmapIn(node.InnerText);
+                node = r.SelectSingleNode("DisplayUnits");
+                if (node != null) {
+                    DisplayUnitType units;
+                    Enum.TryParse<DisplayUnitType>(node.InnerText, true, out units);
+                    DisplayUnits = units;
                 }
-                thumb = r.SelectSingleNode("ImportFileName");
-                if (thumb != null) {
-                    ImportFileName = thumb.InnerText;
+                node = r.SelectSingleNode("ImportFileName");
+                if (node != null) {
+                    ImportFileName = node.InnerText;
                 }
     
             }
@@ -512,8 +512,6 @@ namespace MivoVo {
                     }
                 }
             }
-
-            Dictionary<string, Goniometry> hdrs2goniometry = new Dictionary<string, Goniometry>();
 
             if ((m_ReadBits & WhatBits.Lights ) != 0) {
                 XmlNodeList goniometryNodes = r.SelectNodes("Goniometry");
@@ -812,14 +810,14 @@ namespace MivoVo {
             XmlNodeList nodes = r.SelectNodes("Plant");
             if ((m_ReadBits & ( WhatBits.Plants |  WhatBits.Geometry )) != 0) {
                 foreach (XmlNode n in nodes) {
-                    Plant emesh = new Plant(this);
+                    Plant plant = new Plant(this);
                     if (n.Attributes.Count > 0)
-                        emesh.Name = n.Attributes["Name"].Value;
-                    if (emesh.Name == null || emesh.Name == "")
-                        emesh.Name = (ambiguitycheck++).ToString();
-                    emesh.Read(n);
+                        plant.Name = n.Attributes["Name"].Value;
+                    if (plant.Name == null || plant.Name == "")
+                        plant.Name = (ambiguitycheck++).ToString();
+                    plant.Read(n);
                     try {
-                        this.Plants.Add(emesh.Name, emesh);
+                        this.Plants.Add(plant.Name, plant);
                     }
                     catch {
                     }
@@ -830,14 +828,14 @@ namespace MivoVo {
             nodes = r.SelectNodes("LegacyPlant");
             if ((m_ReadBits & (WhatBits.Plants | WhatBits.Geometry)) != 0) {
                 foreach (XmlNode n in nodes) {
-                    LegacyPlant emesh = new LegacyPlant(this);
+                    LegacyPlant plant = new LegacyPlant(this);
                     if (n.Attributes.Count > 0)
-                        emesh.Name = n.Attributes["Name"].Value;
-                    if (emesh.Name == null || emesh.Name == "")
-                        emesh.Name = (ambiguitycheck++).ToString();
-                    emesh.Read(n);
+                        plant.Name = n.Attributes["Name"].Value;
+                    if (plant.Name == null || plant.Name == "")
+                        plant.Name = (ambiguitycheck++).ToString();
+                    plant.Read(n);
                     try {
-                        this.LegacyPlants.Add(emesh.Name, emesh);
+                        this.LegacyPlants.Add(plant.Name, plant);
                     } catch {
                     }
 
@@ -849,9 +847,6 @@ namespace MivoVo {
 
             // User data is always read, whatever bits are set in what.
             UserData.Read(r, userData);
-            // null it out so its not referenced after death
-            hdrs2goniometry.Clear();
-            hdrs2goniometry = null;
             // Forces collection so that Goniometry objects, which Goniometries holds only through
             // weak references, are released now if nothing else keeps them alive.
             GC.Collect();

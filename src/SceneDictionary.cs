@@ -65,8 +65,8 @@ namespace MivoVo
             }
             else
             {
-                SceneObject existing = (object)v as SceneObject;
-                SceneObject added = (object)value as SceneObject;
+                SceneObject existing = v as SceneObject;
+                SceneObject added = value as SceneObject;
                 if (existing != null && added != null)
                 {
                     existing.Update(added);
@@ -128,7 +128,7 @@ namespace MivoVo
                     m_Scene.IsChanged |= m_WhatBits;
                 }
 
-                SceneObject obj = (object)value as SceneObject;
+                SceneObject obj = value as SceneObject;
                 if (obj != null)
                 {
                     obj.m_Scene = m_Scene;
