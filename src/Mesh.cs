@@ -26,39 +26,39 @@ namespace MivoVo
 		/// </summary>
 		public override void Update(SceneObject newObject)
 		{
-			Mesh thisMesh = newObject as Mesh;
-			if (thisMesh == null)
+			Mesh newMesh = newObject as Mesh;
+			if (newMesh == null)
 				return;
 
-			m_Points = thisMesh.m_Points;
-			m_Normals  = thisMesh.m_Normals;
-			m_Faces = thisMesh.m_Faces;
+			m_Points = newMesh.m_Points;
+			m_Normals  = newMesh.m_Normals;
+			m_Faces = newMesh.m_Faces;
 
 			// Starts at 1 so this mesh keeps its own standard mapping in slot 0.
-			for (int i = 1; i < thisMesh.m_Mapping.Count; i++)
+			for (int i = 1; i < newMesh.m_Mapping.Count; i++)
 			{
 				if (m_Mapping.Count > i)
 				{
-					m_Mapping[i] = thisMesh.m_Mapping[i];
+					m_Mapping[i] = newMesh.m_Mapping[i];
 					continue;
 				}
-				m_Mapping.Add(thisMesh.m_Mapping[i]);
+				m_Mapping.Add(newMesh.m_Mapping[i]);
 			}
 			// Trims trailing mappings so the count matches the source. For example, 4 local and 2
 			// incoming leaves 2.
-			if (m_Mapping.Count > thisMesh.m_Mapping.Count)
-				m_Mapping.RemoveRange(thisMesh.m_Mapping.Count, m_Mapping.Count - thisMesh.m_Mapping.Count);
+			if (m_Mapping.Count > newMesh.m_Mapping.Count)
+				m_Mapping.RemoveRange(newMesh.m_Mapping.Count, m_Mapping.Count - newMesh.m_Mapping.Count);
 
 
 			// Ground cover flows the other way: if the incoming mesh has none, this mesh's entries
 			// are added into the incoming mesh's list, which is created if needed.
-			int gcA1 = m_Groundcover != null ? m_Groundcover.Count : 0;
-			int gcB1 = thisMesh.m_Groundcover != null ? thisMesh.m_Groundcover.Count : 0;
-            if (gcB1 == 0 && gcA1 > 0)
+			int gcCount = m_Groundcover != null ? m_Groundcover.Count : 0;
+			int newGcCount = newMesh.m_Groundcover != null ? newMesh.m_Groundcover.Count : 0;
+            if (newGcCount == 0 && gcCount > 0)
             {
-				thisMesh.m_Groundcover = thisMesh.m_Groundcover ?? new SceneList<Groundcover>(gcA1, m_Scene, WhatBits.Geometry | WhatBits.Groundcover);
+				newMesh.m_Groundcover = newMesh.m_Groundcover ?? new SceneList<Groundcover>(gcCount, m_Scene, WhatBits.Geometry | WhatBits.Groundcover);
                 foreach(var gc in m_Groundcover)
-                    thisMesh.m_Groundcover.Add(gc);
+                    newMesh.m_Groundcover.Add(gc);
             }
 
 			// Marks the object as referenced once an update has been applied.
@@ -295,7 +295,7 @@ namespace MivoVo
 			XmlNode sm = n.SelectSingleNode("StandardMapping");
 			if (sm != null)
 			{
-				((m_Mapping[0] as StandardMapping)).Read(sm);
+				(m_Mapping[0] as StandardMapping).Read(sm);
 			}
 			// UV and UVQ mappings are read in document order, which is their list order.
 			XmlNodeList um_list = n.SelectNodes("UVMapping|UVQMapping");
