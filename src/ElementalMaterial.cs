@@ -21,7 +21,7 @@ namespace MivoVo
             : base(s)
         {
             BumpStrength = 1.0f;
-            BumpScale = (0.3f);
+            BumpScale = 0.3f;
             Color = new ColorTex(s, this);
             Roughness = new ScalarTex(s, this);
         }

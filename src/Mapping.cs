@@ -598,7 +598,7 @@ namespace MivoVo
 			this.XAxis = new Vec3(1, 0, 0);
 			this.Height = 1.0F;
 			// The default width is a full turn of 2π, about 6.2832.
-			this.Width = 2 * 3.141592653589771F;
+			this.Width = 2 * Utils.PI;
 			this.ProjectionType = DecalProjectionType.Forward;
 		}
 

@@ -211,13 +211,13 @@ namespace MivoVo
 
                         // Fit the texture inside the square keeping its aspect ratio and centre
                         // it, e.g. a 200x100 map in a 50 tile gives 50x25 drawn at y 12.
-                        float aspect = ((float)(tex.Width) / (float)(tex.Height));
+                        float aspect = (float)tex.Width / tex.Height;
                         int tw, th, tx, ty;
                         if (aspect <= 1.0f)
                         {
                             tw = (int)(aspect * bmp.Width);
                             tx = (w - tw) / 2;
-                            th = (int)(bmp.Height);
+                            th = bmp.Height;
                             ty = 0;
                         }
                         else
@@ -246,13 +246,13 @@ namespace MivoVo
                         g2.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                         g2.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         g2.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                        float aspect = ((float)(tex.Width) / (float)(tex.Height));
+                        float aspect = (float)tex.Width / tex.Height;
                         int tw, th, tx, ty;
                         if (aspect <= 1.0f)
                         {
                             tw = (int)(aspect * omask.Width);
                             tx = (w - tw) / 2;
-                            th = (int)(omask.Height);
+                            th = omask.Height;
                             ty = 0;
                         }
                         else
@@ -393,7 +393,7 @@ namespace MivoVo
         private TextureMap GetTextureI(string k, bool bRemoveDead = true)
         {
             Material r = Root();
-            if (r.m_Textures == null || r.m_Textures == null)
+            if (r.m_Textures == null)
                 return null;
 
             WeakReference r1;
@@ -577,9 +577,9 @@ namespace MivoVo
                 {
                     switch (c)
                     {
-                        case (TextureComponent.Color):
+                        case TextureComponent.Color:
                             return m.Color.MaterialMap.Texture.Map.ToBitmap();
-                        case (TextureComponent.Opacity):
+                        case TextureComponent.Opacity:
                             StandardMaterial m1 = this as StandardMaterial;
                             if (m1 != null)
                             {
@@ -616,10 +616,7 @@ namespace MivoVo
             m_TempTextures = new System.Collections.Generic.Dictionary<string, TextureMap>();
             foreach (XmlNode n in c.SelectNodes("TextureMap"))
             {
-                if (n.Attributes.Count <= 0)
-                {
-                }
-                else
+                if (n.Attributes.Count > 0)
                 {
                     try
                     {

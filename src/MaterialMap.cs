@@ -203,7 +203,7 @@ namespace MivoVo
                             {
                                 // A missing or unreadable file leaves bm null, and the map is then
                                 // read with no texture.
-                                bm = InternalBitmap.Create((tn.InnerText));
+                                bm = InternalBitmap.Create(tn.InnerText);
                             }
                             catch { }
                         }

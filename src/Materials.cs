@@ -118,11 +118,11 @@ namespace MivoVo
         public override int Read(System.Xml.XmlNode n)
         {
             BeginRead(n);
-            float opacity = 0;
+            float reflections = 0;
             // Support MivoVo 2 format.
-            if (SceneObject.ReadElement(n, "Reflections", ref opacity))
+            if (SceneObject.ReadElement(n, "Reflections", ref reflections))
             {
-                Reflections.Value = opacity;
+                Reflections.Value = reflections;
             }
 
             System.Xml.XmlNode node = n.SelectSingleNode("Reflection");
@@ -1292,7 +1292,7 @@ namespace MivoVo
             if (mtm.Texture == null)
             {
                 // Doesn't exist, so create it.
-                InternalBitmap map = InternalBitmap.Create(FullPath, 4194304);
+                InternalBitmap map = InternalBitmap.Create(FullPath);
                 if (map == null)
                 {
                     retVal = 0;
