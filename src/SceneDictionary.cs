@@ -25,8 +25,8 @@ namespace MivoVo
 
         public bool Lock(int nAttempts = 0, int msSleep = 1)
         {
-            // With the default nAttempts of 0, the shown callers ignore whether the lock was
-            // actually taken.
+            // With the default nAttempts of 0, the callers in this class ignore whether the lock
+            // was actually taken.
             return m_SpinLock.Acquire(100, msSleep, nAttempts);
         }
 
