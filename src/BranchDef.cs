@@ -94,7 +94,7 @@ namespace MivoVo {
             Ret.taper = 0.1f;
 
             // Nnodes, minposition, maxposition, nbranchesayrndm, pplusminusralpos, radius, radoius plus minus, probability, second probabilty
-            Ret.tesselation = (int)nTesselation;
+            Ret.tesselation = nTesselation;
             Ret.radiusRatio = 0.4f;
             Ret.branchMin = 0.2f;
             Ret.branchMax = 0.9f;

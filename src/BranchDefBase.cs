@@ -30,11 +30,6 @@ namespace MivoVo {
         public float branchMax = 0.9f;
         public float branchOffset = 0;
         public float branchProbability = 1.0f;
-        /// <summary>
-        /// Never read or written by the shown code; nBranchesPerNode is the field that is used,
-        /// copied and saved.
-        /// </summary>
-        private int m_nBranchesPerNode;
 
         public float branchVertMin;
         public float branchVertMax;
@@ -104,8 +99,7 @@ namespace MivoVo {
             // The name only changes when the lock succeeds and the new value is not null, empty or
             // whitespace; otherwise the old name stays.
             set { if (TryLockObject(10, 1) > 0) {
-                    string check = value;
-                    if (string.IsNullOrWhiteSpace(check)) { UnlockObject(); return; }  // Must have a name. Must not be blank.
+                    if (string.IsNullOrWhiteSpace(value)) { UnlockObject(); return; }  // Must have a name. Must not be blank.
                     SetDirty(WhatBits.PlantDefs);
                     this.m_name = value;
                     UnlockObject();
@@ -330,8 +324,8 @@ namespace MivoVo {
             ReadElement(n, "Bending", ref this.bending);
             // An older boolean Horizontal element is still accepted; an explicit BendType read
             // after it takes priority.
-            bool tmp6 = false; ReadElement(n, "Horizontal", ref tmp6);
-            if (tmp6) this.bendType = BendType.Horizontal;
+            bool horizontal = false; ReadElement(n, "Horizontal", ref horizontal);
+            if (horizontal) this.bendType = BendType.Horizontal;
             ReadElement(n, "BendType", ref this.bendType);
             ReadElement(n, "Crookedness", ref this.crookedness);
             ReadElement(n, "BranchVertMin", ref this.branchVertMin);

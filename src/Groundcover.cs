@@ -13,8 +13,8 @@ namespace MivoVo
 	{
 		public string DefName;
 		public string LegacyDefName; // for backward compatibility
-		private bool _Topiary;
-		private float _Density;
+		private bool m_Topiary;
+		private float m_Density;
 		public int Seed;
 
 		public Groundcover(Scene s) : base(s)
@@ -30,14 +30,14 @@ namespace MivoVo
 
 		public bool Topiary
 		{
-			get { return _Topiary; }
-			set { SetDirty(); _Topiary = value; }
+			get { return m_Topiary; }
+			set { SetDirty(); m_Topiary = value; }
 		}
 
 		public float Density
 		{
-			get { return _Density; }
-			set { SetDirty(); _Density = value; }
+			get { return m_Density; }
+			set { SetDirty(); m_Density = value; }
 		}
 
 		/// <summary>
@@ -94,8 +94,8 @@ namespace MivoVo
 
 			ReadElement(r, "LegacyDefName", ref LegacyDefName);
 			ReadElement(r, "DefName", ref DefName);
-			ReadElement(r, "Topiary", ref _Topiary);
-			ReadElement(r, "Density", ref _Density);
+			ReadElement(r, "Topiary", ref m_Topiary);
+			ReadElement(r, "Density", ref m_Density);
 			ReadElement(r, "Seed", ref Seed);
 
 			return 1;

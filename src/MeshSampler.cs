@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Linq;
 namespace MivoVo
 {
 	/// <summary>
@@ -19,10 +17,10 @@ namespace MivoVo
         { Init(m,seed); }
 		float Area(Mesh m, IVec3 f)
 		{
-			Vec3 _P3 = m.m_Points[f[0]];
-			Vec3 _P2 = m.m_Points[f[1]];
-			Vec3 e2 = m.m_Points[f[2]] - _P2;
-			var cp = Vec3.Cross(_P3 - _P2, e2); // crossproduct of e1*e2
+			Vec3 _P0 = m.m_Points[f[0]];
+			Vec3 _P1 = m.m_Points[f[1]];
+			Vec3 e2 = m.m_Points[f[2]] - _P1;
+			var cp = Vec3.Cross(_P0 - _P1, e2); // crossproduct of e1*e2
 			return cp.Length() * 0.5f;
 		}
 
@@ -44,7 +42,7 @@ namespace MivoVo
 				_CDF[i] = area;
 			}
 			area += Area(m, m.m_Faces[n - 1]);
-			float inv_area = 1 / (area);
+			float inv_area = 1 / area;
 			for (int i = 0; i < n - 1; i++)
 				_CDF[i] *= inv_area;
 			// The last entry is pushed just above 1 so that any random value in [0,1] lands on a
@@ -57,7 +55,7 @@ namespace MivoVo
 		/// </summary>
 		int GetFace(float r)
 		{
-			int n = _CDF.Count();
+			int n = _CDF.Length;
 			var first = 0;
 			int len = n - first - 1;
 
@@ -81,14 +79,14 @@ namespace MivoVo
 			// The square root makes the barycentric weights uniform over the triangle rather than
 			// bunched at one corner.
 			float r = (float)Math.Sqrt(hqRand.Rand());
-			float t = 1.0f - r;
-			float p0 = (float)hqRand.Rand() * r;
-			float p3 = 1.0f - t - p0;
+			float b0 = 1.0f - r;
+			float b1 = hqRand.Rand() * r;
+			float b2 = 1.0f - b0 - b1;
 
-			_P = mesh.m_Points[f[0]] * t + mesh.m_Points[f[1]] * p0 + mesh.m_Points[f[2]] * p3;
+			_P = mesh.m_Points[f[0]] * b0 + mesh.m_Points[f[1]] * b1 + mesh.m_Points[f[2]] * b2;
 			// Normals are indexed by the face's vertex indices, so the mesh must have one normal
 			// per point.
-			_N = mesh.m_Normals[f[0]] * t + mesh.m_Normals[f[1]] * p0 + mesh.m_Normals[f[2]] * p3;
+			_N = mesh.m_Normals[f[0]] * b0 + mesh.m_Normals[f[1]] * b1 + mesh.m_Normals[f[2]] * b2;
 			_N = _N.Normalize();
 		}
 	}

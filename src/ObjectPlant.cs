@@ -182,13 +182,12 @@ namespace MivoVo
 		/// </summary>
 		public static Turtle GetChildStartTurtle(List<Turtle> _TParent, float f)
         {
-			Turtle r = new Turtle();
 			float d = Math.Min(1.0f, f) * _TParent.Count;
 			// Clamping means f = 1 lands at the end of the last segment instead of past the list.
 			int l = Math.Min((int)d, _TParent.Count - 1);
 			float residue = d - l;
-			r = _TParent[l];
-			r.Move((residue) * r.length);
+			Turtle r = _TParent[l];
+			r.Move(residue * r.length);
 			return r;
 		}
 		public static float BranchLength(List<Turtle> _TBranch)

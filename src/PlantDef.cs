@@ -63,8 +63,7 @@ namespace MivoVo
 			// Each segment gets an equal share of the leaf length. For example, Length 1, nLength
 			// 4 and scale 1 give segments 0.25 long.
 			float l = scale * this.Length / nLength;
-			var T = default(Turtle);
-			T = _TBranch;
+			var T = _TBranch;
 			T.Rotate(T._Z, PlusMinus(rotateZ, rotateZPlusMinus));			
 			T.startRadius = scale * Width;
 			T.length = l;
@@ -265,8 +264,7 @@ namespace MivoVo
 				for (int j = 0; j < nBranchesPerNode; j++)
 				{
 					// Rotate about the axis of our parent branch
-					var TLeaf = default(Turtle);
-					TLeaf = T;
+					var TLeaf = T;
 					TLeaf.Rotate (TLeaf._Z, dR2);
 					if (followParent) {
 						// Rotate about this branches natural turtle's X-Axis and Move down half our radius
