@@ -25,17 +25,17 @@ namespace MivoVo
             byte[] ba = Encoding.Unicode.GetBytes(s);
 
             // The header string is written as UTF-16 bytes with its byte length in front.
-            m_Writer.Write((Int32)0);
-            m_Writer.Write((Int32)ba.Length);
+            m_Writer.Write((int)NativeImageChunkType.Comment);
+            m_Writer.Write(ba.Length);
             m_Writer.Write(ba);
 
             // format
-            m_Writer.Write(1);
+            m_Writer.Write((int)NativeImageChunkType.Version);
             m_Writer.Write(8);
             m_Writer.Write(2);
             m_Writer.Write(0);
-            m_Writer.Write(2);
-            m_Writer.Write((Int32)8);
+            m_Writer.Write((int)NativeImageChunkType.Resolution);
+            m_Writer.Write(8);
 
             m_Writer.Write(Width);
             m_Writer.Write(Height);
@@ -46,8 +46,8 @@ namespace MivoVo
 
         public void WriteExposure(float exposure, float contrast, bool removefireflies, float burn, float bias, bool nightmode = false, bool denoise = true, bool background = true)
         {
-            m_Writer.Write((Int32)3); // exposure
-            m_Writer.Write((Int32)32);
+            m_Writer.Write((int)NativeImageChunkType.Exposure);
+            m_Writer.Write(32);
 
             m_Writer.Write(exposure);
             m_Writer.Write(contrast);
@@ -61,17 +61,17 @@ namespace MivoVo
 
         public void WriteChannel(string Name, bool On, float Strength, Vec3 Col)
         {
-            m_Writer.Write((Int32)0x100); // channel
+            m_Writer.Write((int)NativeImageChunkType.Channel);
             byte[] ba = Encoding.Unicode.GetBytes(Name);
             // Size counts the five values before the name, the name bytes, and the two ints around
             // them.
-            m_Writer.Write((Int32)(5*sizeof(Int32) + ba.Length + 2*sizeof(int)));
+            m_Writer.Write(5*sizeof(int) + ba.Length + 2*sizeof(int));
             m_Writer.Write(On ? 1 : 0);
             m_Writer.Write(Strength);
             m_Writer.Write(Col[0]);
             m_Writer.Write(Col[1]);
             m_Writer.Write(Col[2]);
-            m_Writer.Write(0x00ff);
+            m_Writer.Write((int)NativeImageChunkType.ChannelName);
             m_Writer.Write(ba.Length);
             m_Writer.Write(ba);
         }
@@ -79,7 +79,7 @@ namespace MivoVo
         public void WriteThumbnail(Bitmap b)
         {
             // The length after the tag is the PNG byte count, so a reader can skip the thumbnail.
-            m_Writer.Write((Int32)20); // thumbnail
+            m_Writer.Write((int)NativeImageChunkType.Thumbnail);
 
             byte[] ba;
             using (MemoryStream stream = new MemoryStream())
@@ -87,24 +87,24 @@ namespace MivoVo
                 b.Save(stream, ImageFormat.Png);
                 ba = stream.ToArray();
             }
-            m_Writer.Write((Int32)(ba.Length));
+            m_Writer.Write(ba.Length);
             m_Writer.Write(ba);
         }
 
         public void WriteMetadata(string xml)
         {
-            m_Writer.Write((Int32)10); // metadata
+            m_Writer.Write((int)NativeImageChunkType.Metadata);
 
             // Metadata is stored as UTF-8, unlike the UTF-16 header and channel names.
             byte[] ba = Encoding.UTF8.GetBytes(xml);
-            m_Writer.Write((Int32)(ba.Length));
+            m_Writer.Write(ba.Length);
             m_Writer.Write(ba);
         }
 
         public void WriteLuminanceImage(int Channel, int Weight, int Masked)
         {
-            m_Writer.Write((Int32)0x400);    // Image Tag
-            m_Writer.Write((int)(3 * sizeof(int))); // Size
+            m_Writer.Write((int)NativeImageChunkType.LuminanceMap);
+            m_Writer.Write(3 * sizeof(int)); // Size
             m_Writer.Write(Channel);
             m_Writer.Write(Weight);
             m_Writer.Write(Masked);
@@ -122,7 +122,7 @@ namespace MivoVo
 
                 byte[] buf = new byte[s * 2];
 
-                m_Writer.Write((Int32)0xffff); // Scanline Tag
+                m_Writer.Write((int)NativeImageChunkType.Scanline);
 
                 Int32 n = 0, nb = 0;
                 for (; n < s; n++)
@@ -139,8 +139,8 @@ namespace MivoVo
 
                     UInt16 b16 = v.value;
                     // Each half is written little-endian, low byte first.
-                    buf[nb++] = (byte)((b16 & 0xff));
-                    buf[nb++] = (byte)(((b16 >> 8) & 0xff));
+                    buf[nb++] = (byte)(b16 & 0xff);
+                    buf[nb++] = (byte)((b16 >> 8) & 0xff);
                 }
 
                 byte[] ba = Utils.Compress(buf);
@@ -159,36 +159,36 @@ namespace MivoVo
 
         public void WriteAlphaImage(int Weight)
         {
-            m_Writer.Write((Int32)0x800);    // Image Tag
-            m_Writer.Write((int)(1 * sizeof(int))); // Size
+            m_Writer.Write((int)NativeImageChunkType.AlphaMap);
+            m_Writer.Write(1 * sizeof(int)); // Size
             m_Writer.Write(Weight);
         }
 
         public void WriteAlbedoBuffer()
         {
-            m_Writer.Write((Int32)0x802);    // Image Tag
-            m_Writer.Write((int)(3 * sizeof(int)));
+            m_Writer.Write((int)NativeImageChunkType.Albedo);
+            m_Writer.Write(3 * sizeof(int));
             m_Writer.Write(-999);
-            m_Writer.Write((int)(0));
-            m_Writer.Write((int)(0));
+            m_Writer.Write(0);
+            m_Writer.Write(0);
         }
 
          public void WriteNormalBuffer()
         {
-            m_Writer.Write((Int32)0x803);    // Image Tag
-            m_Writer.Write((int)(3 * sizeof(int)));
+            m_Writer.Write((int)NativeImageChunkType.Normals);
+            m_Writer.Write(3 * sizeof(int));
             m_Writer.Write(-998);
-            m_Writer.Write((int)(0));
-            m_Writer.Write((int)(0));
+            m_Writer.Write(0);
+            m_Writer.Write(0);
         }
 
         public void WriteBackground()
         {
-            m_Writer.Write((Int32)0x806);    // Image Tag
-            m_Writer.Write((int)(3 * sizeof(int)));
+            m_Writer.Write((int)NativeImageChunkType.Background);
+            m_Writer.Write(3 * sizeof(int));
             m_Writer.Write(-997);
-            m_Writer.Write((int)(0));
-            m_Writer.Write((int)(0));
+            m_Writer.Write(0);
+            m_Writer.Write(0);
         }
 
         public int WriteScalarScanline(Single[] _S)
@@ -199,7 +199,7 @@ namespace MivoVo
         public void Close()
         {
             // Tag -1 ends the stream and must come last; Close also closes the file.
-            m_Writer.Write((Int32)(-1));    // Image Tag
+            m_Writer.Write((int)NativeImageChunkType.EndChunk);
             m_Writer.Close();
         }
     }
