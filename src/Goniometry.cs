@@ -188,7 +188,7 @@ namespace MivoVo
 				int j0 = 0;
 				float fi = 0.0f;
 				float fj = 0.0f;
-				Vert = (float)Math.Abs(Vert);
+				Vert = Math.Abs(Vert);
 				// Directions outside the measured vertical range give 0.
 				if (Vert < vAngles[0])
 					return 0;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using MivoVo;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -138,7 +137,7 @@ namespace MivoVo
             w.WriteElementString("LastWriteUTC", m_LastWriteUTC.ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-US")));
             if (m_Data != null)
             {
-                int c = m_Data.Count();
+                int c = m_Data.Length;
                 int o = 0;
                 // Data over 100 MB is split into several Embed elements, which Read joins in
                 // document order. For 250 MB that gives chunks of 100, 100 and 50 MB. Data of 100

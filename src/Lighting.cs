@@ -180,9 +180,9 @@ namespace MivoVo
 		private Vec3 m_SkyColor;
 
 
-		private bool _RemoveFireflies;
-		private bool _Denoise;
-		private float _Exposure;
+		private bool m_RemoveFireflies;
+		private bool m_Denoise;
+		private float m_Exposure;
 
 		/// <summary>
 		/// Defaults have sun, sky and lights on, both channels at 1 with white color, night mode
@@ -328,30 +328,30 @@ namespace MivoVo
 
 		public bool RemoveFireflies
 		{
-			get { return _RemoveFireflies; }
+			get { return m_RemoveFireflies; }
 			set
 			{
-				_RemoveFireflies = value;
+				m_RemoveFireflies = value;
 				SetDirty(WhatBits.Lighting, true);
 			}
 		}
 
 		public bool Denoise
 		{
-			get { return _Denoise; }
+			get { return m_Denoise; }
 			set
 			{
-				_Denoise = value;
+				m_Denoise = value;
 				SetDirty(WhatBits.Lighting, /* ChangedOnly= */ true);
 			}
 		}
 
 		public float Exposure
 		{
-			get { return _Exposure; }
+			get { return m_Exposure; }
 			set
 			{
-				_Exposure = value;
+				m_Exposure = value;
 				SetDirty(WhatBits.Lighting, /* ChangedOnly= */ true);
 			}
 		}
@@ -368,9 +368,9 @@ namespace MivoVo
 
 			ReadElement(n, "NightMode", ref m_NightMode);
 
-			ReadElement(n, "RemoveFireflies", ref _RemoveFireflies);
-			ReadElement(n, "Denoise", ref _Denoise);
-			ReadElement(n, "Exposure", ref _Exposure);
+			ReadElement(n, "RemoveFireflies", ref m_RemoveFireflies);
+			ReadElement(n, "Denoise", ref m_Denoise);
+			ReadElement(n, "Exposure", ref m_Exposure);
 
 			ReadElement(n, "SunChannelOn", ref m_SunChannelOn);
 			ReadElement(n, "SunChannel", ref m_SunChannel);

@@ -113,13 +113,13 @@ namespace MivoVo
             // when the HDR cannot be created.
             if (HdrFileName != null)
             {
-                Hdr tex;
-                if (!m_Scene.Hdris.TryGetValue(HdrFileName, out tex))
+                Hdr hdr;
+                if (!m_Scene.Hdris.TryGetValue(HdrFileName, out hdr))
                 {
-                    tex = Hdr.Create(m_Scene, this.HdrFileName);
-                    if (tex != null)
+                    hdr = Hdr.Create(m_Scene, this.HdrFileName);
+                    if (hdr != null)
                     {
-                        m_Scene.Hdris.Add(HdrFileName, tex);
+                        m_Scene.Hdris.Add(HdrFileName, hdr);
                     }
                     else
                     {
@@ -128,7 +128,7 @@ namespace MivoVo
                 }
                 else
                 {
-                    m_Scene.Hdris.Add(HdrFileName, tex);
+                    m_Scene.Hdris.Add(HdrFileName, hdr);
                 }
             }
             return 1;
@@ -158,9 +158,9 @@ namespace MivoVo
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(s);
                 XmlNode m = doc.SelectSingleNode("Sky");
-                Sky sun = new Sky(sc);
-                sun.Read(m);
-                return sun;
+                Sky sky = new Sky(sc);
+                sky.Read(m);
+                return sky;
             }
             catch
             {

@@ -309,7 +309,7 @@ namespace MivoVo
 
             // Hour angle: 0 at solar noon and ±pi at solar midnight.
             double correctionTerm = Math.PI * (solarTime - 12d) / 12d;
-            double cosCorerctionTerm = Math.Cos(correctionTerm);
+            double cosCorrectionTerm = Math.Cos(correctionTerm);
             // Solar declination. 0.4093 rad is about 23.45 degrees, and the value crosses zero
             // near day 81.
             double delta = 0.4093 * Math.Sin(2 * Math.PI * (Date.DayOfYear - 81) / 368d);
@@ -317,10 +317,10 @@ namespace MivoVo
             double sinDelta = Math.Sin(delta);
             double cosLat = Math.Cos(latRad);
             double sinLat = Math.Sin(latRad);
-            alt = (float)Math.Asin(sinLat * sinDelta + cosLat * cosDelta * cosCorerctionTerm);
+            alt = (float)Math.Asin(sinLat * sinDelta + cosLat * cosDelta * cosCorrectionTerm);
             // Divides by cos(alt), which reaches zero when the sun is straight overhead. alt is
             // rounded to float, so the quotient is kept within [-1, 1] for Acos.
-            az = (float)Math.Acos(Math.Max(-1d, Math.Min(1d, (cosDelta * cosCorerctionTerm * sinLat - sinDelta * cosLat) / Math.Cos(alt))));
+            az = (float)Math.Acos(Math.Max(-1d, Math.Min(1d, (cosDelta * cosCorrectionTerm * sinLat - sinDelta * cosLat) / Math.Cos(alt))));
             // Before solar noon the azimuth is made negative, so morning and afternoon positions
             // differ in sign.
             if ((correctionTerm < 0 && correctionTerm > -Math.PI) || (correctionTerm > Math.PI))
