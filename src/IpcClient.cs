@@ -3,7 +3,6 @@ using System.Xml;
 using System.IO;
 using System.Threading;
 using System.Collections.Concurrent;
-using System.IO.Pipes;
 using System.Text;
 using System.Security.Cryptography;
 using System.Reflection;
@@ -485,8 +484,7 @@ namespace MivoVo
             try
             {
                 // Without a given path, ArStudioPipe.exe is looked up beside this assembly.
-                var stdFileName = processFileName ?? (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "ArStudioPipe.exe");
-                string fileName = stdFileName;        
+                string fileName = processFileName ?? (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "ArStudioPipe.exe");
                 ProcessStartInfo si = new ProcessStartInfo();
                 si.UseShellExecute = true;
                 si.FileName = fileName;
@@ -600,15 +598,13 @@ namespace MivoVo
             }
             if (sun != null)
             {
-                XmlNode no = N.SelectSingleNode("Lighting");
-                no = N.SelectSingleNode("Sun");
+                XmlNode no = N.SelectSingleNode("Sun");
                 if (no != null)
                     sun.Read(no);
             }
             if (sky != null)
             {
-                XmlNode no = N.SelectSingleNode("Lighting");
-                no = N.SelectSingleNode("Sky");
+                XmlNode no = N.SelectSingleNode("Sky");
                 if (no != null)
                     sky.Read(no);
             }
@@ -658,7 +654,7 @@ namespace MivoVo
         public IntPtr PreviewWindowHandle { get; private set; }
         public bool ModalMaterialEditorVisible { get; private set; }
         public IntPtr ModalMaterialEditorHandle { get; private set; }
-        #region event syssytem
+        #region event system
         public event IPCEventHandler LoadComplete;
         public event IPCEventHandler MaterialChanged;
         public event IPCEventHandler MaterialNameChanged;
@@ -771,7 +767,7 @@ namespace MivoVo
             {
                 // The timer is stopped while one message is handled so that ticks do not overlap;
                 // it restarts at 100 ms even if handling throws.
-                MsgQueueTimer.Change(-1, -1);
+                MsgQueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 try
                 {
                     IPCEventArgs e = new IPCEventArgs() { ReturnCode = rp.ReturnCode, Data = rp.Data };

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.IO.Pipes;
 using System.Threading;
 
 namespace MivoVo
@@ -25,7 +24,6 @@ namespace MivoVo
         {
             try
             {
-                _ID = ID;
                 InputQueue = queue;
                 OutputQueue = new ConcurrentQueue<ArIPCRequest>();
                 thePipe = new MMFPipe();
@@ -105,8 +103,6 @@ namespace MivoVo
                 // do nothing
             }
         }
-
-        private string _ID { get; set; }
 
         private Thread RequestProcessor { get; set; }
         Thread MessageDispatcher { get; set; }

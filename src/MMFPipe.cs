@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.IO.MemoryMappedFiles;
-using System.Linq.Expressions;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Security;
-using System.Security.Cryptography;
 using System.Threading;
 
 namespace MivoVo
