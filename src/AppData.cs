@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Xml;
 using System.Drawing;
 using System.IO;
@@ -179,11 +178,11 @@ namespace MivoVo
                     {
                         // Split with no arguments splits on any whitespace, so "10 20" becomes two
                         // parts; extra parts are ignored.
-                        string[] cnt = node.InnerText.Split();
-                        if (cnt.Count() > 1)
+                        string[] parts = node.InnerText.Split();
+                        if (parts.Length > 1)
                         {
-                            p.X = XmlConvert.ToInt32(cnt[0]);
-                            p.Y = XmlConvert.ToInt32(cnt[1]);
+                            p.X = XmlConvert.ToInt32(parts[0]);
+                            p.Y = XmlConvert.ToInt32(parts[1]);
                         }
                     }
 

@@ -17,7 +17,7 @@ namespace MivoVo
 
     public class ArFarm
     {
-        private String _FarmFolder;
+        private String m_FarmFolder;
 
         public ArFarm()
         {
@@ -265,15 +265,15 @@ namespace MivoVo
                 {
                     // The registry is read again on every access, so a path set through another
                     // instance is seen here too.
-                    _FarmFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\MivoVo\ArFarm", "FarmPath", "").ToString();
-                    return _FarmFolder;
+                    m_FarmFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\MivoVo\ArFarm", "FarmPath", "").ToString();
+                    return m_FarmFolder;
                 }
                 catch { return ""; }
             }
             set
             {
                 Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MivoVo\ArFarm", "FarmPath", value);
-                _FarmFolder = value;
+                m_FarmFolder = value;
             }
         }
 
@@ -509,7 +509,7 @@ namespace MivoVo
                         // malformed name throws here and the job is reported as "Unknown".
                         string dt = System.IO.Path.GetFileNameWithoutExtension(start[0]);
                         DateTime jobtime;
-                        string yr, mo, dd, hr, mi, se;
+                        string yr, mo, dd, hr, mi;
                         jobtime = new DateTime(int.Parse(yr = dt.Substring(0, 4)), int.Parse(mo = dt.Substring(4, 2)), int.Parse(dd = dt.Substring(6, 2)), int.Parse(hr = dt.Substring(8, 2)), int.Parse(mi = dt.Substring(10, 2)), int.Parse(dt.Substring(12, 2)));
 
                         // A start time in the future means the job is scheduled; once that time

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using System.Reflection;
 using System.Globalization;
-using System.Linq;
 
 namespace MivoVo
 {
@@ -603,8 +602,8 @@ namespace MivoVo
             else
             {
                 float minVal;
-                float maxVal = (float)Math.Max(RGB.x, Math.Max(RGB.y, RGB.z));
-                minVal = (float)Math.Min(RGB.x, Math.Min(RGB.y, RGB.z));
+                float maxVal = Math.Max(RGB.x, Math.Max(RGB.y, RGB.z));
+                minVal = Math.Min(RGB.x, Math.Min(RGB.y, RGB.z));
 
                 HSV.x = 0.0f;
                 HSV.z = maxVal;
@@ -852,7 +851,7 @@ namespace MivoVo
             try
             {
                 string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Languages"), fileName);
-                if (files != null && files.Count() > 0)
+                if (files != null && files.Length > 0)
                 {
                     fullPath = files[0];
                     return true;
@@ -908,9 +907,9 @@ namespace MivoVo
                     return null;
 
                 Dictionary<string, string> LocalizedStrings = new Dictionary<string, string>();
-                XmlDocument xmlDocument3 = new XmlDocument();
-                xmlDocument3.Load(fileName);
-                XmlNode node = xmlDocument3.DocumentElement.SelectSingleNode(section);
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.Load(fileName);
+                XmlNode node = xmlDocument.DocumentElement.SelectSingleNode(section);
                 if (node != null)
                 {
                     for (int i = 0; i < node.ChildNodes.Count; i++)
